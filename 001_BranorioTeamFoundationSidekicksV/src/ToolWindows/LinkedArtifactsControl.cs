@@ -1,0 +1,28 @@
+using System.ComponentModel;
+using System.Windows.Forms;
+using Microsoft.VisualStudio.TeamFoundation.WorkItemTracking;
+using Microsoft.TeamFoundation.WorkItemTracking.Client;
+using Microsoft.VisualStudio.TeamFoundation.MssDiagnostics;
+
+namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.ToolWindows
+{
+    public class LinkedArtifactsControl : UserControl
+    {
+        private System.ComponentModel.IContainer components = null;
+
+        protected override void Dispose( bool disposing )
+        {
+            // Components are released only on explicit disposal, not when called from the
+            // finalizer.
+            if( disposing && ( components != null ) )
+            {
+                components.Dispose();
+            }
+            base.Dispose( disposing );
+        }
+
+        private void InitializeComponent()
+        {
+        }
+    }
+}
