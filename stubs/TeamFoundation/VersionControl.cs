@@ -1,0 +1,480 @@
+// Stand-in for the Team Foundation client and server: version control on a server folder and its
+// records file (README.md). Workspaces get, pend, check in and undo for real on local folders.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Microsoft.TeamFoundation.Client;
+
+namespace Microsoft.TeamFoundation.VersionControl.Client
+{
+    public enum RecursionType
+    {
+        None,
+        OneLevel,
+        Full
+    }
+
+    public enum ItemType
+    {
+        Any,
+        Folder,
+        File
+    }
+
+    [Flags]
+    public enum ChangeType
+    {
+        None = 0,
+        Add = 1,
+        Edit = 2,
+        Delete = 4
+    }
+
+    [Flags]
+    public enum GetOptions
+    {
+        None = 0,
+        Overwrite = 1,
+        GetAll = 2,
+        Preview = 4
+    }
+
+    public enum LockLevel
+    {
+        None,
+        CheckIn,
+        CheckOut,
+        Unchanged
+    }
+
+    /// <summary>
+    /// Only the latest version is kept on the server folder, so Latest is the one version there is.
+    /// </summary>
+    public class VersionSpec
+    {
+        public static readonly VersionSpec Latest = new VersionSpec();
+
+        private VersionSpec()
+        {
+        }
+    }
+
+    public class GetRequest
+    {
+        public GetRequest(string item, RecursionType recursionType, VersionSpec version)
+        {
+            Item = item;
+            RecursionType = recursionType;
+        }
+
+        public string Item { get; private set; }
+
+        public RecursionType RecursionType { get; private set; }
+    }
+
+    public class GetStatus
+    {
+        public int NumOperations { get; internal set; }
+
+        public int NumFailures { get; internal set; }
+
+        public int NumConflicts { get; internal set; }
+
+        public int NumWarnings { get; internal set; }
+
+        public bool NoActionNeeded
+        {
+            get { return NumOperations == 0 && NumFailures == 0 && NumConflicts == 0; }
+        }
+    }
+
+    public class WorkingFolder
+    {
+        public WorkingFolder(string serverItem, string localItem)
+        {
+            ServerItem = serverItem;
+            LocalItem = localItem;
+        }
+
+        public string ServerItem { get; private set; }
+
+        public string LocalItem { get; private set; }
+    }
+
+    public class PendingChange
+    {
+        public PendingChange(string serverItem, string localItem, ChangeType changeType, ItemType itemType)
+        {
+            ServerItem = serverItem;
+            LocalItem = localItem;
+            ChangeType = changeType;
+            ItemType = itemType;
+        }
+
+        public string ServerItem { get; private set; }
+
+        public string LocalItem { get; private set; }
+
+        public ChangeType ChangeType { get; private set; }
+
+        public ItemType ItemType { get; private set; }
+
+        public bool IsAdd
+        {
+            get { return (ChangeType & ChangeType.Add) != 0; }
+        }
+
+        public bool IsEdit
+        {
+            get { return (ChangeType & ChangeType.Edit) != 0; }
+        }
+    }
+
+    public class PendingSet
+    {
+        public string Name { get; internal set; }
+
+        public string OwnerName { get; internal set; }
+
+        public PendingChange[] PendingChanges { get; internal set; }
+    }
+
+    public class WorkspaceInfo
+    {
+        internal WorkspaceInfo(string name, string ownerName)
+        {
+            Name = name;
+            OwnerName = ownerName;
+        }
+
+        public string Name { get; private set; }
+
+        public string OwnerName { get; private set; }
+
+        public Workspace GetWorkspace(TfsTeamProjectCollection collection)
+        {
+            return new Workspace(collection, Name, OwnerName);
+        }
+    }
+
+    public class Workstation
+    {
+        public static readonly Workstation Current = new Workstation();
+
+        /// <summary>
+        /// The workspace of that name and owner that this computer holds, or null.
+        /// </summary>
+        public WorkspaceInfo GetLocalWorkspaceInfo(VersionControlServer server, string workspaceName, string workspaceOwner)
+        {
+            bool known = server.Collection.Records.Of("workspace").Any(row =>
+                Same(row[1], workspaceName) && Same(row[2], workspaceOwner) && Same(row[3], Environment.MachineName));
+            return known ? new WorkspaceInfo(workspaceName, workspaceOwner) : null;
+        }
+
+        internal static bool Same(string a, string b)
+        {
+            return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+        }
+    }
+
+    /// <summary>
+    /// Version control of a collection. Records: "workspace, name, owner, computer, comment",
+    /// "mapping, workspace, server path, local path", "pending, workspace, owner, change, lock,
+    /// server path", "changeset, id, owner, date, comment" and "change, changeset, change, server
+    /// path".
+    /// </summary>
+    public class VersionControlServer
+    {
+        internal VersionControlServer(TfsTeamProjectCollection collection)
+        {
+            Collection = collection;
+        }
+
+        internal TfsTeamProjectCollection Collection { get; private set; }
+
+        /// <summary>
+        /// The pending changes of every workspace on those items, one set a workspace; a null
+        /// workspace name or owner matches any.
+        /// </summary>
+        public PendingSet[] QueryPendingSets(string[] items, RecursionType recursion, string queryWorkspaceName, string queryWorkspaceOwner)
+        {
+            Records records = Collection.Records;
+            return records.Of("pending")
+                .Where(row => items.Any(item => Records.Covers(item, row[5], recursion)))
+                .Where(row => (queryWorkspaceName == null || Workstation.Same(row[1], queryWorkspaceName)) &&
+                              (queryWorkspaceOwner == null || Workstation.Same(row[2], queryWorkspaceOwner)))
+                .GroupBy(row => row[1] + "\t" + row[2], StringComparer.OrdinalIgnoreCase)
+                .Select(group => new PendingSet
+                {
+                    Name = group.First()[1],
+                    OwnerName = group.First()[2],
+                    PendingChanges = group.Select(row => Workspace.ToPendingChange(records, row)).ToArray()
+                })
+                .ToArray();
+        }
+
+        public Workspace GetWorkspace(WorkspaceInfo workspaceInfo)
+        {
+            return workspaceInfo.GetWorkspace(Collection);
+        }
+
+        public Workspace CreateWorkspace(string name, string owner, string comment)
+        {
+            Records records = Collection.Records;
+            if (records.Of("workspace").Any(row => Workstation.Same(row[1], name) && Workstation.Same(row[2], owner)))
+            {
+                throw new InvalidOperationException("The workspace " + name + ";" + owner + " already exists.");
+            }
+            records.Add("workspace", name, owner, Environment.MachineName, comment);
+            records.Save();
+            return new Workspace(Collection, name, owner);
+        }
+    }
+
+    /// <summary>
+    /// A workspace: its mappings tie server folders to local folders, and its pending changes are
+    /// kept as records until they are checked in or undone.
+    /// </summary>
+    public class Workspace
+    {
+        private readonly TfsTeamProjectCollection _collection;
+
+        internal Workspace(TfsTeamProjectCollection collection, string name, string ownerName)
+        {
+            _collection = collection;
+            Name = name;
+            OwnerName = ownerName;
+        }
+
+        public string Name { get; private set; }
+
+        public string OwnerName { get; private set; }
+
+        #region Mappings
+
+        public void Map(string teamProjectPath, string localPath)
+        {
+            Records records = _collection.Records;
+            records.RemoveAll(row => row[0] == "mapping" && Workstation.Same(row[1], Name) && Records.SamePath(row[2], teamProjectPath));
+            records.Add("mapping", Name, teamProjectPath, Path.GetFullPath(localPath));
+            records.Save();
+        }
+
+        public void DeleteMapping(WorkingFolder workingFolder)
+        {
+            Records records = _collection.Records;
+            records.RemoveAll(row => row[0] == "mapping" && Workstation.Same(row[1], Name) && Records.SamePath(row[2], workingFolder.ServerItem));
+            records.Save();
+        }
+
+        public string TryGetLocalItemForServerItem(string serverItem)
+        {
+            return LocalItem(_collection.Records, Name, serverItem);
+        }
+
+        public bool IsServerPathMapped(string serverPath)
+        {
+            return TryGetLocalItemForServerItem(serverPath) != null;
+        }
+
+        /// <summary>
+        /// The local path of a server item through the workspace's closest mapping, or null.
+        /// </summary>
+        internal static string LocalItem(Records records, string workspaceName, string serverItem)
+        {
+            string[] mapping = records.Of("mapping")
+                .Where(row => Workstation.Same(row[1], workspaceName) && Records.Covers(row[2], serverItem, RecursionType.Full))
+                .OrderByDescending(row => row[2].Length)
+                .FirstOrDefault();
+            if (mapping == null)
+            {
+                return null;
+            }
+            string rest = serverItem.TrimEnd('/').Substring(mapping[2].TrimEnd('/').Length).TrimStart('/');
+            return rest.Length == 0 ? mapping[3] : Path.Combine(mapping[3], rest);
+        }
+
+        #endregion
+
+        #region Pending changes
+
+        internal static PendingChange ToPendingChange(Records records, string[] row)
+        {
+            return new PendingChange(row[5], LocalItem(records, row[1], row[5]),
+                (ChangeType)Enum.Parse(typeof(ChangeType), row[3]), ItemType.File);
+        }
+
+        public PendingChange[] GetPendingChanges(string item, RecursionType recursion)
+        {
+            Records records = _collection.Records;
+            return Pending(records).Where(row => Records.Covers(item, row[5], recursion))
+                .Select(row => ToPendingChange(records, row)).ToArray();
+        }
+
+        public PendingSet[] QueryPendingSets(string[] items, RecursionType recursion, string queryWorkspaceName, string queryWorkspaceOwner, bool includeDownloadInfo)
+        {
+            return new VersionControlServer(_collection).QueryPendingSets(items, recursion, queryWorkspaceName, queryWorkspaceOwner);
+        }
+
+        private IEnumerable<string[]> Pending(Records records)
+        {
+            return records.Of("pending").Where(row => Workstation.Same(row[1], Name) && Workstation.Same(row[2], OwnerName));
+        }
+
+        /// <summary>
+        /// Pends an edit on each mapped file under the paths. A file this workspace already edits
+        /// is left as it is; one that another workspace holds locked, or pends a change on while a
+        /// lock is asked for, is not pended. Returns how many were pended.
+        /// </summary>
+        public int PendEdit(string[] paths, RecursionType recursion, string fileType, LockLevel lockLevel)
+        {
+            Records records = _collection.Records;
+            int pended = 0;
+            foreach (string file in paths.SelectMany(path => records.Files(path, recursion)))
+            {
+                string local = LocalItem(records, Name, file);
+                bool mine = Pending(records).Any(row => Records.SamePath(row[5], file));
+                bool blocked = records.Of("pending").Any(row => Records.SamePath(row[5], file) &&
+                    (row[4] != LockLevel.None.ToString() || lockLevel != LockLevel.None));
+                if (local == null || mine || blocked)
+                {
+                    continue;
+                }
+                records.Add("pending", Name, OwnerName, ChangeType.Edit.ToString(), lockLevel.ToString(), file);
+                if (File.Exists(local))
+                {
+                    File.SetAttributes(local, FileAttributes.Normal);
+                }
+                pended++;
+            }
+            records.Save();
+            return pended;
+        }
+
+        /// <summary>
+        /// Writes each pending change of this workspace to the server folder as one new changeset,
+        /// and clears those changes and their locks. Returns the changeset's id.
+        /// </summary>
+        public int CheckIn(PendingChange[] changes, string comment)
+        {
+            Records records = _collection.Records;
+            int id = records.Of("changeset").Select(row => int.Parse(row[1])).DefaultIfEmpty(0).Max() + 1;
+            records.Add("changeset", id.ToString(), OwnerName, DateTime.Now.ToString("s", CultureInfo.InvariantCulture), comment);
+            foreach (PendingChange change in Mine(records, changes))
+            {
+                string server = records.ToDisk(change.ServerItem);
+                if ((change.ChangeType & ChangeType.Delete) != 0)
+                {
+                    File.Delete(server);
+                    records.Add("deleted", id.ToString(), change.ServerItem);
+                }
+                else
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(server));
+                    File.Copy(change.LocalItem, server, true);
+                    File.SetAttributes(change.LocalItem, FileAttributes.ReadOnly);
+                }
+                records.Add("change", id.ToString(), change.ChangeType.ToString(), change.ServerItem);
+            }
+            records.Save();
+            return id;
+        }
+
+        /// <summary>
+        /// Restores each edited file from the server folder and clears the changes and their locks.
+        /// Returns how many were undone.
+        /// </summary>
+        public int Undo(PendingChange[] changes)
+        {
+            Records records = _collection.Records;
+            List<PendingChange> undone = Mine(records, changes);
+            foreach (PendingChange change in undone.Where(change => change.IsEdit && change.LocalItem != null))
+            {
+                CopyToLocal(records.ToDisk(change.ServerItem), change.LocalItem);
+            }
+            records.Save();
+            return undone.Count;
+        }
+
+        /// <summary>
+        /// The changes that this workspace has pending, taken off the records.
+        /// </summary>
+        private List<PendingChange> Mine(Records records, PendingChange[] changes)
+        {
+            List<PendingChange> mine = new List<PendingChange>();
+            foreach (PendingChange change in changes)
+            {
+                if (Pending(records).Any(row => Records.SamePath(row[5], change.ServerItem)))
+                {
+                    records.RemoveAll(row => row[0] == "pending" && Workstation.Same(row[1], Name) && Records.SamePath(row[5], change.ServerItem));
+                    mine.Add(change);
+                }
+            }
+            return mine;
+        }
+
+        #endregion
+
+        #region Get
+
+        /// <summary>
+        /// Copies the latest server files to their mapped local paths (Preview writes nothing).
+        /// A file with a pending change here is kept as a warning; a local file made writable
+        /// without a pending change that differs from the server is a conflict unless Overwrite;
+        /// an unmapped file fails.
+        /// </summary>
+        public GetStatus Get(GetRequest request, GetOptions options)
+        {
+            Records records = _collection.Records;
+            GetStatus status = new GetStatus();
+            List<string> files = records.Files(request.Item, request.RecursionType).ToList();
+            if (files.Count == 0)
+            {
+                status.NumFailures++;
+            }
+            foreach (string file in files)
+            {
+                string local = LocalItem(records, Name, file);
+                string server = records.ToDisk(file);
+                bool exists = local != null && File.Exists(local);
+                bool same = exists && File.ReadAllBytes(local).SequenceEqual(File.ReadAllBytes(server));
+                if (local == null)
+                {
+                    status.NumFailures++;
+                }
+                else if (Pending(records).Any(row => Records.SamePath(row[5], file)))
+                {
+                    status.NumWarnings++;
+                }
+                else if (exists && !same && (File.GetAttributes(local) & FileAttributes.ReadOnly) == 0 && (options & GetOptions.Overwrite) == 0)
+                {
+                    status.NumConflicts++;
+                }
+                else if (!same || (options & GetOptions.GetAll) != 0)
+                {
+                    status.NumOperations++;
+                    if ((options & GetOptions.Preview) == 0)
+                    {
+                        CopyToLocal(server, local);
+                    }
+                }
+            }
+            return status;
+        }
+
+        private static void CopyToLocal(string server, string local)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(local));
+            if (File.Exists(local))
+            {
+                File.SetAttributes(local, FileAttributes.Normal);
+            }
+            File.Copy(server, local, true);
+            File.SetAttributes(local, FileAttributes.ReadOnly);
+        }
+
+        #endregion
+    }
+}
