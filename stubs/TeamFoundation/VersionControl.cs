@@ -1,10 +1,12 @@
 // Stand-in for the Team Foundation client and server: version control on a server folder and its
 // records file (README.md). Workspaces get, pend, check in and undo for real on local folders.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Microsoft.TeamFoundation.Client;
 
 namespace Microsoft.TeamFoundation.VersionControl.Client
@@ -59,6 +61,60 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         private VersionSpec()
         {
         }
+    }
+
+    public enum DeletedState
+    {
+        Any,
+        Deleted,
+        NonDeleted
+    }
+
+    public class Item
+    {
+        public Item(string serverItem, ItemType itemType, int deletionId)
+        {
+            ServerItem = serverItem;
+            ItemType = itemType;
+            DeletionId = deletionId;
+        }
+
+        public string ServerItem { get; private set; }
+
+        public ItemType ItemType { get; private set; }
+
+        public int DeletionId { get; private set; }
+    }
+
+    public class ItemSet
+    {
+        public Item[] Items { get; internal set; }
+    }
+
+    public class Change
+    {
+        public Change(ChangeType changeType, string serverItem)
+        {
+            ChangeType = changeType;
+            Item = new Item(serverItem, ItemType.File, 0);
+        }
+
+        public ChangeType ChangeType { get; private set; }
+
+        public Item Item { get; private set; }
+    }
+
+    public class Changeset
+    {
+        public int ChangesetId { get; internal set; }
+
+        public string Owner { get; internal set; }
+
+        public DateTime CreationDate { get; internal set; }
+
+        public string Comment { get; internal set; }
+
+        public Change[] Changes { get; internal set; }
     }
 
     public class GetRequest
@@ -212,6 +268,78 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                     OwnerName = group.First()[2],
                     PendingChanges = group.Select(row => Workspace.ToPendingChange(records, row)).ToArray()
                 })
+                .ToArray();
+        }
+
+        /// <summary>
+        /// The changesets, newest first, that changed the path (or, with recursion, anything under
+        /// it), of one owner when user is given, each with all its changes.
+        /// </summary>
+        public IEnumerable QueryHistory(string path, VersionSpec version, int deletionId, RecursionType recursion, string user,
+            VersionSpec versionFrom, VersionSpec versionTo, int maxCount, bool includeChanges, bool slotMode)
+        {
+            Records records = Collection.Records;
+            List<string[]> changes = records.Of("change").ToList();
+            return records.Of("changeset")
+                .Where(row => user == null || Workstation.Same(row[2], user))
+                .Where(row => changes.Any(change => change[1] == row[1] && Records.Covers(path, change[3], recursion)))
+                .Select(row => new Changeset
+                {
+                    ChangesetId = int.Parse(row[1]),
+                    Owner = row[2],
+                    CreationDate = DateTime.Parse(row[3], CultureInfo.InvariantCulture),
+                    Comment = row[4],
+                    Changes = changes.Where(change => change[1] == row[1])
+                        .Select(change => new Change((ChangeType)Enum.Parse(typeof(ChangeType), change[2]), change[3])).ToArray()
+                })
+                .OrderByDescending(changeset => changeset.ChangesetId)
+                .Take(maxCount)
+                .ToList();
+        }
+
+        /// <summary>
+        /// The files and folders under a path whose last part may hold * and ?: with recursion
+        /// Full, names matching it at any depth under the folder. Deleted items ("deleted,
+        /// deletion id, server path" records) come too unless deletedState is NonDeleted.
+        /// </summary>
+        public ItemSet QueryItems(string path, RecursionType recursion, DeletedState deletedState, ItemType itemType)
+        {
+            Records records = Collection.Records;
+            int slash = path.LastIndexOf('/');
+            string folder = path.Substring(0, slash);
+            Regex name = new Regex("^" + Regex.Escape(path.Substring(slash + 1)).Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.IgnoreCase);
+            string disk = records.ToDisk(folder);
+            List<Item> items = new List<Item>();
+            if (deletedState != DeletedState.Deleted && Directory.Exists(disk))
+            {
+                SearchOption depth = recursion == RecursionType.Full ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+                items.AddRange(Directory.GetDirectories(disk, "*", depth).Select(d => new Item(records.ToServer(d), ItemType.Folder, 0)));
+                items.AddRange(Directory.GetFiles(disk, "*", depth).Where(f => Path.GetFileName(f) != Records.FileName)
+                    .Select(f => new Item(records.ToServer(f), ItemType.File, 0)));
+            }
+            if (deletedState != DeletedState.NonDeleted)
+            {
+                items.AddRange(records.Of("deleted").Where(row => Records.Covers(folder, row[2], recursion == RecursionType.Full ? recursion : RecursionType.OneLevel))
+                    .Select(row => new Item(row[2], Path.HasExtension(row[2]) ? ItemType.File : ItemType.Folder, int.Parse(row[1]))));
+            }
+            return new ItemSet
+            {
+                Items = items.Where(item => name.IsMatch(item.ServerItem.Substring(item.ServerItem.LastIndexOf('/') + 1)))
+                    .Where(item => itemType == ItemType.Any || item.ItemType == itemType)
+                    .OrderBy(item => item.ServerItem, StringComparer.OrdinalIgnoreCase).ToArray()
+            };
+        }
+
+        /// <summary>
+        /// The workspaces of that name, owner and computer; null matches any.
+        /// </summary>
+        public Workspace[] QueryWorkspaces(string workspaceName, string workspaceOwner, string computer)
+        {
+            return Collection.Records.Of("workspace")
+                .Where(row => (workspaceName == null || Workstation.Same(row[1], workspaceName)) &&
+                              (workspaceOwner == null || Workstation.Same(row[2], workspaceOwner)) &&
+                              (computer == null || Workstation.Same(row[3], computer)))
+                .Select(row => new Workspace(Collection, row[1], row[2]))
                 .ToArray();
         }
 
