@@ -37,6 +37,11 @@ namespace Branorio.TeamFoundation.Configuration
             ExeConfigurationFileMap map = new ExeConfigurationFileMap { ExeConfigFilename = GetPath(version) };
             _configuration = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None);
             _section = _configuration.GetSection(SidekicksSection.Name) as SidekicksSection;
+            if (_section != null && !_section.ElementInformation.IsPresent)
+            {
+                // A declared section that the file leaves out reads as an empty one.
+                _section = null;
+            }
             _retrieveUsers = _section == null ? RetrieveUsersOption.UserGroup : _section.RetrieveUsers;
         }
 

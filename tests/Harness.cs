@@ -1,10 +1,31 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Microsoft.VisualStudio;
+using Xunit;
 
 namespace Sidekicks.Tests
 {
     /// <summary>
-    /// Folders and paths the tests share.
+    /// What differs between the builds of the package that the job tests run against.
+    /// </summary>
+    [Serializable]
+    public class Build
+    {
+        public string Id;
+        public string Part;
+        public string Hive;
+        public string ConfigurationName;
+        public string ProductId;
+    }
+
+    /// <summary>
+    /// Folders, server folders and configuration files the tests make, and the application domain
+    /// that each run of a package build gets, so that its statics start anew.
     /// </summary>
     public static class Harness
     {
@@ -12,6 +33,16 @@ namespace Sidekicks.Tests
         /// The checkout's root, found from this assembly's bin folder.
         /// </summary>
         public static readonly string Root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Harness).Assembly.Location), "../.."));
+
+        public static readonly Dictionary<string, Build> Builds = new Dictionary<string, Build>
+        {
+            { "003", new Build { Id = "003", Part = "003_BranorioTeamFoundationSidekicksV", Hive = "12.0", ConfigurationName = "Vs2013", ProductId = "3.0" } }
+        };
+
+        public static IEnumerable<object[]> BuildIds
+        {
+            get { return Builds.Keys.Select(id => new object[] { id }); }
+        }
 
         public static string Bin(string part, string file)
         {
@@ -23,6 +54,219 @@ namespace Sidekicks.Tests
             string folder = Path.Combine(Path.GetTempPath(), "sidekicks-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
+        }
+
+        #region Server folder and configuration
+
+        /// <summary>
+        /// A server folder, with no options saved in the registry (Mono keeps HKCU under
+        /// ~/.mono/registry): $/Proj/src with a.cs (changeset 1, jdoe) and b.cs (changeset 2, this
+        /// user), a deleted old.cs, the Nightly build type, and this user's workspace "Mine"
+        /// mapping $/Proj with a pending add of $/Proj/src/new.cs.
+        /// </summary>
+        public static string NewServer()
+        {
+            foreach (Build build in Builds.Values)
+            {
+                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\VisualStudio\" + build.Hive + @"\DialogPage", false);
+            }
+            string folder = NewFolder();
+            string srv = Path.Combine(folder, "srv");
+            Directory.CreateDirectory(Path.Combine(srv, "Proj/src"));
+            Directory.CreateDirectory(Path.Combine(srv, "Proj/TeamBuildTypes/Nightly"));
+            File.WriteAllText(Path.Combine(srv, "Proj/src/a.cs"), "class A { }\n");
+            File.WriteAllText(Path.Combine(srv, "Proj/src/b.cs"), "class B { }\n");
+            File.WriteAllText(Path.Combine(srv, "Proj/TeamBuildTypes/Nightly/TFSBuild.proj"), "<Project />\n");
+            Records(folder,
+                "user\t" + Environment.UserName + "\tRoot User",
+                "user\tjdoe\tJohn Doe",
+                "changeset\t1\tjdoe\t2026-12-01T10:00:00\tInitial",
+                "change\t1\tAdd\t$/Proj/src/a.cs",
+                "change\t1\tAdd\t$/Proj/TeamBuildTypes/Nightly/TFSBuild.proj",
+                "changeset\t2\t" + Environment.UserName + "\t2026-12-02T10:00:00\tAdd b",
+                "change\t2\tAdd\t$/Proj/src/b.cs",
+                "deleted\t2\t$/Proj/src/old.cs",
+                "build\tProj\tNightly\t$/Proj/TeamBuildTypes/Nightly/TFSBuild.proj",
+                "workspace\tMine\t" + Environment.UserName + "\t" + Environment.MachineName + "\tmine",
+                "mapping\tMine\t$/Proj\t" + Path.Combine(folder, "work"),
+                "pending\tMine\t" + Environment.UserName + "\tAdd\tNone\t$/Proj/src/new.cs");
+            return folder;
+        }
+
+        public static void Records(string folder, params string[] lines)
+        {
+            File.AppendAllText(Path.Combine(folder, "srv/records.tsv"), string.Join("\n", lines) + "\n");
+        }
+
+        public static string ServerUrl(string folder)
+        {
+            return new Uri(Path.Combine(folder, "srv") + "/").AbsoluteUri;
+        }
+
+        public static string ConfigurationFile(string folder, Build build)
+        {
+            return Path.Combine(folder, "xdg/Branorio/TF Sidekicks", build.ConfigurationName, "Branorio.TeamFoundation.Sidekicks.config");
+        }
+
+        /// <summary>
+        /// The build's configuration file; sidekicks null leaves the sidekicks section out.
+        /// </summary>
+        public static void Configure(string folder, string buildId, string retrieveUsers, params string[] sidekicks)
+        {
+            string file = ConfigurationFile(folder, Builds[buildId]);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            string section = retrieveUsers == null ? string.Empty :
+                "<sidekicks retrieveUsers=\"" + retrieveUsers + "\">" + string.Join(string.Empty, sidekicks) + "</sidekicks>";
+            File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><configSections>" +
+                "<section name=\"sidekicks\" type=\"Branorio.TeamFoundation.Configuration.SidekicksSection, Branorio.TeamFoundation.Configuration\" />" +
+                "</configSections>" + section + "</configuration>");
+        }
+
+        /// <summary>
+        /// A sidekick entry for the code review control of the build's own folder.
+        /// </summary>
+        public static string Sidekick(string buildId, string name, string assembly = null, string attributes = "", string settings = "")
+        {
+            assembly = assembly ?? Bin(Builds[buildId].Part, "Branorio.TeamFoundation.Controls.dll");
+            return "<sidekick name=\"" + name + "\" assembly=\"" + assembly + "\" type=\"Branorio.TeamFoundation.Controls.CodeReviewControl\" " +
+                attributes + "><settings>" + settings + "</settings></sidekick>";
+        }
+
+        #endregion
+
+        #region Application domains
+
+        /// <summary>
+        /// Runs a static method of the test class in an application domain of its own, with
+        /// XDG_CONFIG_HOME (where the configuration files are) in the folder.
+        /// </summary>
+        public static void InBuild(string buildId, string folder, Type test, string body)
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(folder, "xdg"));
+            AppDomain domain = AppDomain.CreateDomain(buildId + " " + body, null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.SetData("build", Builds[buildId]);
+                domain.SetData("folder", folder);
+                domain.SetData("body", test.FullName + "." + body);
+                domain.DoCallBack(RunBody);
+                string failure = (string)domain.GetData("failure");
+                Assert.True(failure == null, failure);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private static void RunBody()
+        {
+            string body = (string)AppDomain.CurrentDomain.GetData("body");
+            int dot = body.LastIndexOf('.');
+            try
+            {
+                Type.GetType(body.Substring(0, dot)).GetMethod(body.Substring(dot + 1), BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Invoke(null, null);
+            }
+            catch (TargetInvocationException e)
+            {
+                AppDomain.CurrentDomain.SetData("failure", e.InnerException.ToString());
+            }
+        }
+
+        #endregion
+    }
+
+    /// <summary>
+    /// The stand-in shell with the package build of this application domain loaded, as devenv.exe
+    /// runs it, and the package's trace.
+    /// </summary>
+    public class Session
+    {
+        private readonly StringWriter _output = new StringWriter();
+        private readonly StringWriter _trace = new StringWriter();
+        private readonly List<KeyValuePair<Func<Form, bool>, Action<Form>>> _steps = new List<KeyValuePair<Func<Form, bool>, Action<Form>>>();
+        private readonly Timer _timer = new Timer { Interval = 100 };
+
+        public Session()
+        {
+            Trace.Listeners.Add(new TextWriterTraceListener(_trace));
+            Shell = new DevEnv(Build.Hive, _output);
+            Shell.Load(Harness.Bin(Build.Part, "Branorio.TeamFoundation.Sidekicks.VisualStudio.dll"));
+            _timer.Tick += (sender, e) => NextStep();
+            _timer.Start();
+        }
+
+        public static Build Build
+        {
+            get { return (Build)AppDomain.CurrentDomain.GetData("build"); }
+        }
+
+        public static string Folder
+        {
+            get { return (string)AppDomain.CurrentDomain.GetData("folder"); }
+        }
+
+        public DevEnv Shell { get; private set; }
+
+        public string TraceText
+        {
+            get { return _trace.ToString(); }
+        }
+
+        /// <summary>
+        /// Carries out a command and returns what the shell wrote.
+        /// </summary>
+        public string Run(string command)
+        {
+            int start = _output.ToString().Length;
+            Shell.Execute(command);
+            Pump();
+            return _output.ToString().Substring(start);
+        }
+
+        public string Connect()
+        {
+            return Run("connect " + Harness.ServerUrl(Folder) + " Proj");
+        }
+
+        public static void Pump()
+        {
+            DateTime until = DateTime.Now.AddMilliseconds(300);
+            while (DateTime.Now < until)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(10);
+            }
+        }
+
+        /// <summary>
+        /// Once a window that matches shows up, acts on it as its user would, one step after the
+        /// other.
+        /// </summary>
+        public void When(Func<Form, bool> match, Action<Form> act)
+        {
+            _steps.Add(new KeyValuePair<Func<Form, bool>, Action<Form>>(match, act));
+        }
+
+        private void NextStep()
+        {
+            Form top = Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Visible);
+            if (_steps.Count > 0 && top != null && _steps[0].Key(top))
+            {
+                Action<Form> act = _steps[0].Value;
+                _steps.RemoveAt(0);
+                top.BeginInvoke(act, top);
+            }
+        }
+
+        public static T[] Find<T>(Control root) where T : Control
+        {
+            return root.Controls.Cast<Control>().SelectMany(child => Find<T>(child).Concat(child is T ? new[] { (T)child } : new T[0])).ToArray();
+        }
+
+        public static void Click(Form form, string button)
+        {
+            Find<Button>(form).First(b => b.Text == button).PerformClick();
         }
     }
 }

@@ -9,7 +9,6 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using Branorio.TeamFoundation.Common;
 using Branorio.TeamFoundation.Configuration;
 using Branorio.TeamFoundation.Controls;
 using Branorio.TeamFoundation.Controllers;

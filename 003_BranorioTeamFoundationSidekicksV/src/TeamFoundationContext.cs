@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
+using Branorio.TeamFoundation.Configuration;
 using Branorio.TeamFoundation.Controllers;
 using Branorio.TeamFoundation.Sidekicks.VisualStudio.Settings;
 using Microsoft.VisualStudio;
@@ -10,7 +11,6 @@ using System.Windows.Forms;
 using System.Diagnostics;
 using EnvDTE80;
 using Microsoft.TeamFoundation.Client;
-using Microsoft.TeamFoundation.Common;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.TeamFoundation;
 using Microsoft.VisualStudio.TeamFoundation.VersionControl;

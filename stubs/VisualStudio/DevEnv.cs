@@ -51,6 +51,7 @@ namespace Microsoft.VisualStudio
             _selection.GetCmdUIContextCookie(ref context, out _tfsContext);
             _selection.SetCmdUIContext(_tfsContext, 1);
             _versionControl.Explorer.ItemOf = ExplorerItem;
+            _versionControl.Explorer.Output = output;
             _versionControl.History.Server = () => Server;
 
             DTE2 dte = Proxy.Of<DTE2>(AnswerDte);
@@ -241,11 +242,28 @@ namespace Microsoft.VisualStudio
         {
             foreach (OleMenuCommand command in AllCommands)
             {
-                command.QueryStatus();
-                _out.WriteLine("0x{0:X} {1} {2} {3}", command.CommandID.ID, command.Visible ? "visible" : "hidden",
-                    command.Enabled ? "enabled" : "disabled", command.Text);
+                string failure = QueryStatus(command);
+                _out.WriteLine("0x{0:X} {1} {2} {3}{4}", command.CommandID.ID, command.Visible ? "visible" : "hidden",
+                    command.Enabled ? "enabled" : "disabled", command.Text, failure);
             }
             _out.WriteLine("{0} commands", AllCommands.Count());
+        }
+
+        /// <summary>
+        /// Asks the command for its status; a handler's error leaves the status as it was, as the
+        /// shell does, and is returned to be shown.
+        /// </summary>
+        private static string QueryStatus(OleMenuCommand command)
+        {
+            try
+            {
+                command.QueryStatus();
+                return string.Empty;
+            }
+            catch (Exception e)
+            {
+                return " (status query failed: " + e.Message + ")";
+            }
         }
 
         /// <summary>
@@ -261,10 +279,10 @@ namespace Microsoft.VisualStudio
                 _out.WriteLine("no command " + id);
                 return;
             }
-            command.QueryStatus();
+            string failure = QueryStatus(command);
             if (!command.Visible || !command.Enabled)
             {
-                _out.WriteLine("command {0} is {1}", id, command.Visible ? "disabled" : "hidden");
+                _out.WriteLine("command {0} is {1}{2}", id, command.Visible ? "disabled" : "hidden", failure);
                 return;
             }
             command.Invoke(null);

@@ -98,6 +98,8 @@ namespace Microsoft.VisualStudio.TeamFoundation.VersionControl
 
         internal Func<string, VersionControlExplorerItem> ItemOf { get; set; }
 
+        internal System.IO.TextWriter Output { get; set; }
+
         /// <summary>
         /// Selects the items, shows the folder of the first, and tells the listeners.
         /// </summary>
@@ -117,7 +119,7 @@ namespace Microsoft.VisualStudio.TeamFoundation.VersionControl
 
         public void Navigate(string serverPath)
         {
-            Console.WriteLine("explorer navigated to " + serverPath);
+            Output.WriteLine("explorer navigated to " + serverPath);
             Select(new[] { serverPath });
         }
     }

@@ -22,16 +22,15 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Settings
         [Description("Indicates how to retrieve users list from Team Foundation Server")]
         public RetrieveUsersOption RetrieveUsersOption
         {
-            // Every get builds a fresh SettingsManager, which means the value is read from the
-            // config file again each time.
+            // Every get reads the value that SettingsStorage holds; the page keeps no copy.
             get
             {
                 return SettingsStorage.Settings.RetrieveUsersOption;
             }
             set
             {
-                // This setter passes the value to a new SettingsManager instance; whether it is
-                // persisted depends on that class.
+                // SettingsStorage also hands the value to the application configuration once it
+                // has been loaded, and the configuration saves it on close.
                 SettingsStorage.Settings.RetrieveUsersOption = value;
             }
         }

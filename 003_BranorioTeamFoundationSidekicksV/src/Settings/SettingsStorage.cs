@@ -160,13 +160,13 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Settings
 
                 // An absent or empty option falls back to the application configuration, and an
                 // unknown name falls back to Background.
-                if (string.IsNullOrEmpty(packageSettingsRegistryKey.GetValue("RetrieveUserOption", string.Empty) as string))
+                if (string.IsNullOrEmpty(packageSettingsRegistryKey.GetValue("RetrieveUsersOption", string.Empty) as string))
                 {
                     this._retrieveUsersOption = configuration.RetrieveUsers;
                 }
                 else
                 {
-                    var retrieveUserOption = packageSettingsRegistryKey.GetValue("RetrieveUserOption", RetrieveUsersOption.Background.ToString()) as string;
+                    var retrieveUserOption = packageSettingsRegistryKey.GetValue("RetrieveUsersOption", RetrieveUsersOption.Background.ToString()) as string;
                     // IsDefined is case-sensitive, so for example "background" falls back to
                     // Background.
                     if (Enum.IsDefined(typeof(RetrieveUsersOption), retrieveUserOption))
@@ -202,7 +202,7 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Settings
                 packageSettingsRegistryKey.SetValue("EnableSearch", _enableSearch);
                 packageSettingsRegistryKey.SetValue("EnableCodeReview", _enableCodeReview);
                 packageSettingsRegistryKey.SetValue("EnableEditBuildType", _enableEditBuildType);
-                packageSettingsRegistryKey.SetValue("RetrieveUserOption", _retrieveUsersOption.ToString());
+                packageSettingsRegistryKey.SetValue("RetrieveUsersOption", _retrieveUsersOption.ToString());
             }
             catch (Exception ex)
             {
