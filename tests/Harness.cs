@@ -36,7 +36,8 @@ namespace Sidekicks.Tests
 
         public static readonly Dictionary<string, Build> Builds = new Dictionary<string, Build>
         {
-            { "003", new Build { Id = "003", Part = "003_BranorioTeamFoundationSidekicksV", Hive = "12.0", ConfigurationName = "Vs2013", ProductId = "3.0" } }
+            { "003", new Build { Id = "003", Part = "003_BranorioTeamFoundationSidekicksV", Hive = "12.0", ConfigurationName = "Vs2013", ProductId = "3.0" } },
+            { "004", new Build { Id = "004", Part = "004_BranorioTeamFoundationSidekicksV", Hive = "12.0", ConfigurationName = "Vs2013", ProductId = "3.0" } }
         };
 
         public static IEnumerable<object[]> BuildIds

@@ -18,6 +18,8 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
         Undefined = 0, // File does not exist or not under BuildTypes folder
         CheckedOut = 1, // Checked out
         CheckedOutLocally = 2, // Checked out locally
-        CheckedIn = 4 // Is committed on server
+        CheckedIn = 4, // Is committed on server
+        Checkout = CheckedIn, // Can be checked out
+        Pending = CheckedOutLocally // This workspace holds the pending edit
     }
 }

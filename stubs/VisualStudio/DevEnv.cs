@@ -330,6 +330,10 @@ namespace Microsoft.VisualStudio
         {
             IEnumerable<ToolWindowPane> panes = _packages.SelectMany(package => package.ToolWindows);
             List<WindowFrame> frames = panes.Select(pane => (WindowFrame)pane.Frame).Concat(_documents).ToList();
+            if (_versionControl.History.ActiveWindow != null)
+            {
+                frames.Add((WindowFrame)_versionControl.History.Window.Frame);
+            }
             foreach (WindowFrame frame in frames)
             {
                 _out.WriteLine("{0} [{1}]", frame.Text, frame.Visible ? "shown" : "hidden");
