@@ -21,6 +21,11 @@ namespace Sidekicks.Tests
         public string Hive;
         public string ConfigurationName;
         public string ProductId;
+
+        /// <summary>
+        /// 001 shows the history of a pending add, and clears History when it is off screen.
+        /// </summary>
+        public bool IsVisualStudio2005;
     }
 
     /// <summary>
@@ -37,7 +42,8 @@ namespace Sidekicks.Tests
         public static readonly Dictionary<string, Build> Builds = new Dictionary<string, Build>
         {
             { "003", new Build { Id = "003", Part = "003_BranorioTeamFoundationSidekicksV", Hive = "12.0", ConfigurationName = "Vs2013", ProductId = "3.0" } },
-            { "004", new Build { Id = "004", Part = "004_BranorioTeamFoundationSidekicksV", Hive = "12.0", ConfigurationName = "Vs2013", ProductId = "3.0" } }
+            { "004", new Build { Id = "004", Part = "004_BranorioTeamFoundationSidekicksV", Hive = "12.0", ConfigurationName = "Vs2013", ProductId = "3.0" } },
+            { "001", new Build { Id = "001", Part = "001_BranorioTeamFoundationSidekicksV", Hive = "8.0", ConfigurationName = "VisualStudio2005", ProductId = "2.2", IsVisualStudio2005 = true } }
         };
 
         public static IEnumerable<object[]> BuildIds

@@ -311,16 +311,18 @@ namespace Sidekicks.Tests
             Assert.Contains("History of $/Proj/src [shown]", history);
             Assert.Contains("  2 | ", history);
 
-            // Two selected items, or a pending add, leave History as it was.
+            // Two selected items leave History as it was; so does a pending add, but in 001.
             session.Run("explore $/Proj/src/a.cs $/Proj/src/b.cs");
             Assert.Contains("History of $/Proj/src [", session.Run("history"));
             session.Run("explore $/Proj/src/new.cs");
-            Assert.Contains("History of $/Proj/src [", session.Run("history"));
+            Assert.Contains(Session.Build.IsVisualStudio2005 ? "History of $/Proj/src/new.cs [" : "History of $/Proj/src [", session.Run("history"));
 
-            // Off screen, History is not updated.
+            // Off screen, History is not updated; 001 clears it.
             session.Run("history hide");
             session.Run("explore $/Proj/src/b.cs");
-            Assert.DoesNotContain("b.cs", session.Run("history"));
+            history = session.Run("history");
+            Assert.DoesNotContain("b.cs", history);
+            Assert.Contains(Session.Build.IsVisualStudio2005 ? "History of nothing" : "History of $/Proj/src", history);
         }
 
         #endregion

@@ -11,10 +11,9 @@ using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.TeamFoundation;
 using Microsoft.VisualStudio.TeamFoundation.VersionControl;
-using Microsoft.VisualStudio.TeamFoundation.VersionControl.UI.Controls;
 using tvcClient = Microsoft.TeamFoundation.VersionControl.Client;
 
-using ua = Microsoft.VisualStudio.Shell.UIContextGuids80;
+using ua = Microsoft.VisualStudio.Shell.Interop.UIContextGuids80;
 
 namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
 {

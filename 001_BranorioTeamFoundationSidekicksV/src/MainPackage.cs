@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel.Design;
 using System.Collections;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.Shell;
 using Branorio.TeamFoundation.Sidekicks.VisualStudio.Settings;

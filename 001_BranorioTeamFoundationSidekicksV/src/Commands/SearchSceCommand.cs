@@ -7,7 +7,6 @@ using Branorio.TeamFoundation.Sidekicks.VisualStudio.Settings;
 using Branorio.TeamFoundation.Controls.Forms;
 using Branorio.TeamFoundation.Controls;
 using Branorio.TeamFoundation.Controllers;
-using Branorio.TeamFoundation.Common.Extensions;
 
 namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Commands
 {

@@ -4,7 +4,6 @@ using Branorio.TeamFoundation.Sidekicks.VisualStudio.Settings;
 using Branorio.TeamFoundation.Sidekicks.VisualStudio.ToolWindows;
 using Microsoft.TeamFoundation.Client;
 using Branorio.TeamFoundation.Controls;
-using Microsoft.VisualStudio.Shell.Design;
 using System.ComponentModel.Design;
 using Branorio.TeamFoundation.Controls.Forms;
 using Microsoft.TeamFoundation.VersionControl.Client;

@@ -7,7 +7,6 @@ using Microsoft.Win32;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.TeamFoundation;
-using Microsoft.VisualStudio.TeamFoundation.Build;
 using Microsoft.TeamFoundation.VersionControl.Client;
 
 namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Commands

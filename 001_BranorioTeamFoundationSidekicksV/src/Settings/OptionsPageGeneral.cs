@@ -8,7 +8,6 @@ using Microsoft.Win32;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
-using Microsoft.VisualStudio.Shell.Interop.Localization;
 using Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.VisualStudio.TeamFoundation;
 

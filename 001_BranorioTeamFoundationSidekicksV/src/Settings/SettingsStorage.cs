@@ -7,7 +7,6 @@ using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.VisualStudio.TeamFoundation;
-using Microsoft.VisualStudio.TeamFoundation.Build;
 
 namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Settings
 {
@@ -138,13 +137,13 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Settings
                 bool.TryParse((settingsKey.GetValue("EnableEditBuildType", "False") as string), out _enableEditBuildType);
 
                 // A missing or empty name defers to the configuration's own setting.
-                if (string.IsNullOrEmpty(settingsKey.GetValue("RetrieveUserOption", string.Empty) as string))
+                if (string.IsNullOrEmpty(settingsKey.GetValue("RetrieveUsersOption", string.Empty) as string))
                 {
                     _retrieveUsersOption = configuration.RetrieveUsers;
                 }
                 else
                 {
-                    string value = (settingsKey.GetValue("RetrieveUserOption", Configuration.RetrieveUsersOption.UserGroup.ToString()) as string);
+                    string value = (settingsKey.GetValue("RetrieveUsersOption", Configuration.RetrieveUsersOption.UserGroup.ToString()) as string);
                     // IsDefined needs the exact, case-sensitive member name. Anything else falls
                     // back to UserGroup.
                     if (Enum.IsDefined(typeof(Configuration.RetrieveUsersOption), value))
@@ -176,7 +175,7 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Settings
                 settingsKey.SetValue("EnableSearch", _enableSearch);
                 settingsKey.SetValue("EnableCodeReview", _enableCodeReview);
                 settingsKey.SetValue("EnableEditBuildType", _enableEditBuildType);
-                settingsKey.SetValue("RetrieveUserOption", _retrieveUsersOption.ToString());
+                settingsKey.SetValue("RetrieveUsersOption", _retrieveUsersOption.ToString());
             }
             catch (Exception ex)
             {

@@ -1,8 +1,5 @@
 using System.ComponentModel;
 using System.Windows.Forms;
-using Microsoft.VisualStudio.TeamFoundation.WorkItemTracking;
-using Microsoft.TeamFoundation.WorkItemTracking.Client;
-using Microsoft.VisualStudio.TeamFoundation.MssDiagnostics;
 
 namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.ToolWindows
 {
