@@ -7,7 +7,8 @@ using System.Diagnostics;
 using Microsoft.TeamFoundation.VersionControl.Client;
 using EnvDTE;
 using Microsoft.Win32;
-using Microsoft.StyleCop;
+using StyleCop;
+using Configuration = StyleCop.Configuration;
 
 using System.Windows.Forms;
 

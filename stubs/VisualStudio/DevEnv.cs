@@ -24,7 +24,7 @@ namespace Microsoft.VisualStudio
     /// The shell: it sites packages, answers the services they ask for, and carries out one typed
     /// command at a time, writing what it did or shows.
     /// </summary>
-    public class DevEnv : IServiceProvider
+    public partial class DevEnv : IServiceProvider
     {
         /// <summary>
         /// The TFS version-control UI context, on at start.
@@ -41,6 +41,7 @@ namespace Microsoft.VisualStudio
         private readonly VersionControlExt _versionControl = new VersionControlExt();
         private readonly uint _tfsContext;
         private readonly Dictionary<Type, object> _services;
+        private readonly DTE2 _dte;
         private string _teamNode;
 
         public DevEnv(string hive, TextWriter output)
@@ -54,8 +55,8 @@ namespace Microsoft.VisualStudio
             _versionControl.Explorer.Output = output;
             _versionControl.History.Server = () => Server;
 
-            DTE2 dte = Proxy.Of<DTE2>(AnswerDte);
-            Globals globals = Proxy.Of<Globals>((name, args) => dte);
+            _dte = Proxy.Of<DTE2>(AnswerDte);
+            Globals globals = Proxy.Of<Globals>((name, args) => _dte);
             IVsHierarchy hierarchy = Proxy.Of<IVsHierarchy>(AnswerHierarchy);
             IVsUIHierarchyWindow teamExplorerWindow = Proxy.Of<IVsUIHierarchyWindow>((name, args) =>
             {
@@ -169,6 +170,18 @@ namespace Microsoft.VisualStudio
                         break;
                     case "history":
                         History(args.FirstOrDefault());
+                        break;
+                    case "solution":
+                        OpenSolution(args[0]);
+                        break;
+                    case "policy":
+                        Policy(args[0], args[1]);
+                        break;
+                    case "checkin":
+                        CheckIn(args);
+                        break;
+                    case "activate":
+                        Activate(int.Parse(args[0]));
                         break;
                     case "quit":
                         return !Quit();
@@ -433,6 +446,8 @@ namespace Microsoft.VisualStudio
                 case "GetObject":
                     string name = (string)args[0];
                     return name.EndsWith(".TeamFoundationServerExt") ? _serverExt : name.EndsWith(".VersionControlExt") ? (object)_versionControl : null;
+                case "get_Solution":
+                    return _solution;
                 case "ExecuteCommand":
                     if ((string)args[0] == "File.OpenFile")
                     {
