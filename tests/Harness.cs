@@ -145,7 +145,8 @@ namespace Sidekicks.Tests
 
         /// <summary>
         /// Runs a static method of the test class in an application domain of its own, with
-        /// XDG_CONFIG_HOME (where the configuration files are) in the folder.
+        /// XDG_CONFIG_HOME (where the configuration files are) in the folder; buildId null loads
+        /// no package.
         /// </summary>
         public static void InBuild(string buildId, string folder, Type test, string body)
         {
@@ -153,7 +154,7 @@ namespace Sidekicks.Tests
             AppDomain domain = AppDomain.CreateDomain(buildId + " " + body, null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
-                domain.SetData("build", Builds[buildId]);
+                domain.SetData("build", buildId == null ? null : Builds[buildId]);
                 domain.SetData("folder", folder);
                 domain.SetData("body", test.FullName + "." + body);
                 domain.DoCallBack(RunBody);
@@ -184,23 +185,31 @@ namespace Sidekicks.Tests
     }
 
     /// <summary>
-    /// The stand-in shell with the package build of this application domain loaded, as devenv.exe
-    /// runs it, and the package's trace.
+    /// The stand-in shell, as devenv.exe runs it, with the package build of this application
+    /// domain loaded, and the trace.
     /// </summary>
     public class Session
     {
         private readonly StringWriter _output = new StringWriter();
         private readonly StringWriter _trace = new StringWriter();
         private readonly List<KeyValuePair<Func<Form, bool>, Action<Form>>> _steps = new List<KeyValuePair<Func<Form, bool>, Action<Form>>>();
-        private readonly Timer _timer = new Timer { Interval = 100 };
+        private readonly System.Threading.Timer _timer;
+        private Exception _failure;
 
         public Session()
+            : this(Build.Hive, Harness.Bin(Build.Part, "Branorio.TeamFoundation.Sidekicks.VisualStudio.dll"))
+        {
+        }
+
+        public Session(string hive, string package)
         {
             Trace.Listeners.Add(new TextWriterTraceListener(_trace));
-            Shell = new DevEnv(Build.Hive, _output);
-            Shell.Load(Harness.Bin(Build.Part, "Branorio.TeamFoundation.Sidekicks.VisualStudio.dll"));
-            _timer.Tick += (sender, e) => NextStep();
-            _timer.Start();
+            Shell = new DevEnv(hive, _output);
+            if (package != null)
+            {
+                Shell.Load(package);
+            }
+            _timer = new System.Threading.Timer(state => NextStep(), null, 100, 100);
         }
 
         public static Build Build
@@ -228,6 +237,10 @@ namespace Sidekicks.Tests
             int start = _output.ToString().Length;
             Shell.Execute(command);
             Pump();
+            if (_failure != null)
+            {
+                throw new InvalidOperationException("A step on a window failed", _failure);
+            }
             return _output.ToString().Substring(start);
         }
 
@@ -252,17 +265,38 @@ namespace Sidekicks.Tests
         /// </summary>
         public void When(Func<Form, bool> match, Action<Form> act)
         {
-            _steps.Add(new KeyValuePair<Func<Form, bool>, Action<Form>>(match, act));
+            lock (_steps)
+            {
+                _steps.Add(new KeyValuePair<Func<Form, bool>, Action<Form>>(match, act));
+            }
         }
 
+        /// <summary>
+        /// Looks, from a thread of its own, at the window on top; the step's action runs on the
+        /// window's thread.
+        /// </summary>
         private void NextStep()
         {
-            Form top = Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Visible);
-            if (_steps.Count > 0 && top != null && _steps[0].Key(top))
+            lock (_steps)
             {
-                Action<Form> act = _steps[0].Value;
-                _steps.RemoveAt(0);
-                top.BeginInvoke(act, top);
+                Form top = Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Visible && form.IsHandleCreated);
+                if (_steps.Count > 0 && top != null && (bool)top.Invoke(_steps[0].Key, top))
+                {
+                    Action<Form> act = _steps[0].Value;
+                    top.BeginInvoke(new MethodInvoker(() =>
+                    {
+                        try
+                        {
+                            act(top);
+                        }
+                        catch (Exception e)
+                        {
+                            _failure = e;
+                            top.Close();
+                        }
+                    }));
+                    _steps.RemoveAt(0);
+                }
             }
         }
 

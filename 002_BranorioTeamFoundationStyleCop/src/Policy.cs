@@ -94,8 +94,8 @@ namespace Branorio.TeamFoundation.StyleCop {
                 string temporarySettingsPath = Path.GetTempFileName();
                 if (policyEditArgs.IsNew) {
                     Trace.TraceInformation("Edit for new policy; file will be created at {0}", temporarySettingsPath);
-                    // For a new policy the temp file is removed so that its presence after the
-                    // dialog shows the settings were actually saved.
+                    // For a new policy the temp file is removed, so the dialog starts from
+                    // StyleCop's default settings (it creates the file as it opens).
                     DeleteFile(temporarySettingsPath);
                 } else {
                     Trace.TraceInformation("Edit existing policy; edit settings file at {0}", temporarySettingsPath);
@@ -110,9 +110,9 @@ namespace Branorio.TeamFoundation.StyleCop {
                 core.WriteResultsCache = false;
                 core.DisplayUI = true;
                 try {
-                    // An existing policy keeps its settings when the dialog reports no change; a
-                    // new policy is accepted only if the dialog wrote the file.
-                    if (!core.ShowSettings(temporarySettingsPath) && (!policyEditArgs.IsNew || !File.Exists(temporarySettingsPath))) {
+                    // Cancelled or left unchanged, an existing policy keeps its settings and a
+                    // new policy is not added.
+                    if (!core.ShowSettings(temporarySettingsPath)) {
                         return false;
                     }
                     using (StreamReader reader = new StreamReader(File.OpenRead(temporarySettingsPath))) {

@@ -1,0 +1,154 @@
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Sidekicks.Tests
+{
+    /// <summary>
+    /// The StyleCop check-in policy as the stand-in shell's check-in window calls it, on a solution
+    /// of one C# project made in a lowercase folder.
+    /// </summary>
+    public class PolicyTests
+    {
+        private const string Undocumented = "namespace App\n{\n    public class Plain\n    {\n    }\n}\n";
+
+        private static Session _session;
+
+        /// <summary>
+        /// Makes the solution and runs the body, with a shell of its own, in an application domain
+        /// of its own.
+        /// </summary>
+        private static void Run(string body)
+        {
+            string folder = Harness.NewFolder();
+            Directory.CreateDirectory(Path.Combine(folder, "app/sub"));
+            File.WriteAllText(Path.Combine(folder, "sol.sln"),
+                "Project(\"{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}\") = \"app\", \"app\\app.csproj\", \"{11111111-1111-1111-1111-111111111111}\"\nEndProject\n");
+            File.WriteAllText(Path.Combine(folder, "app/app.csproj"),
+                "<Project><ItemGroup><Compile Include=\"plain.cs\" /><Compile Include=\"sub\\bad.cs\" /><Compile Include=\"notes.txt\" /></ItemGroup></Project>");
+            File.WriteAllText(Path.Combine(folder, "app/plain.cs"), Undocumented);
+            File.WriteAllText(Path.Combine(folder, "app/sub/bad.cs"), "namespace App { class bad { int x; } }\n");
+            File.WriteAllText(Path.Combine(folder, "app/notes.txt"), "not c#");
+            File.WriteAllText(Path.Combine(folder, "outside.cs"), Undocumented);
+            Harness.InBuild(null, folder, typeof(PolicyTests), body);
+        }
+
+        private static string Path_(string relative)
+        {
+            return Path.Combine(Session.Folder, relative);
+        }
+
+        /// <summary>
+        /// Edits the policy in StyleCop's settings dialog: with documentation rules on or off and
+        /// OK, or cancelled.
+        /// </summary>
+        private static string Edit(string command, bool? documentationRules)
+        {
+            _session.When(form => Session.Find<TreeView>(form).Length > 0, form =>
+            {
+                if (documentationRules.HasValue)
+                {
+                    TreeNode rules = Session.Find<TreeView>(form).SelectMany(tree => tree.Nodes.Cast<TreeNode>())
+                        .SelectMany(analyzer => analyzer.Nodes.Cast<TreeNode>()).First(node => node.Text == "Documentation Rules");
+                    rules.Checked = documentationRules.Value;
+                }
+                Session.Click(form, documentationRules.HasValue ? "OK" : "Cancel");
+            });
+            return _session.Run(command);
+        }
+
+        private static string AddPolicy(bool? documentationRules)
+        {
+            return Edit("policy add " + Harness.Bin("002_BranorioTeamFoundationStyleCop", "Branorio.TeamFoundation.StyleCop.dll"), documentationRules);
+        }
+
+        [Fact]
+        public void EditKeepsTheSettingsOnOkAndLeavesThemOnCancel()
+        {
+            Run(nameof(EditKeepsTheSettingsOnOkAndLeavesThemOnCancelBody));
+        }
+
+        private static void EditKeepsTheSettingsOnOkAndLeavesThemOnCancelBody()
+        {
+            _session = new Session("12.0", null);
+            Assert.Contains("policy C# StyleCop not added", AddPolicy(null));
+            Assert.Contains("policy 1: C# StyleCop", AddPolicy(false));
+            _session.Run("solution " + Path_("sol.sln"));
+            Assert.Contains("0 policy failures", _session.Run("checkin edit:" + Path_("app/plain.cs")));
+
+            Assert.Contains("policy 1 kept as it was", Edit("policy edit 1", null));
+            Assert.Contains("0 policy failures", _session.Run("checkin edit:" + Path_("app/plain.cs")));
+        }
+
+        [Fact]
+        public void EvaluateAnalyzesTheAddedAndEditedCSharpFilesOfTheSolution()
+        {
+            Run(nameof(EvaluateAnalyzesTheAddedAndEditedCSharpFilesOfTheSolutionBody));
+        }
+
+        private static void EvaluateAnalyzesTheAddedAndEditedCSharpFilesOfTheSolutionBody()
+        {
+            _session = new Session("12.0", null);
+            AddPolicy(false);
+            string noSolution = _session.Run("checkin edit:" + Path_("app/plain.cs"));
+            Assert.Contains("1: C# StyleCop: Source Analysis policy cannot be evaluated with empty or no solution.", noSolution);
+
+            _session.Run("solution " + Path_("sol.sln"));
+            Assert.Contains("1: C# StyleCop: Source Analysis failed (double click for details)", _session.Run("checkin add:" + Path_("app/sub/bad.cs")));
+            Assert.Contains("1: C# StyleCop: Some files were not found in current solution and cannot be analyzed (double click for details)",
+                _session.Run("checkin edit:" + Path_("app/plain.cs") + " add:" + Path_("outside.cs")));
+            // Deletes, folders and other files are skipped.
+            Assert.Contains("0 policy failures", _session.Run("checkin delete:" + Path_("app/sub/bad.cs") + " edit:" + Path_("app/sub") + " edit:" + Path_("app/notes.txt")));
+        }
+
+        [Fact]
+        public void ActivateShowsTheViolationsPerProjectOrTheExternalFiles()
+        {
+            Run(nameof(ActivateShowsTheViolationsPerProjectOrTheExternalFilesBody));
+        }
+
+        private static void ActivateShowsTheViolationsPerProjectOrTheExternalFilesBody()
+        {
+            _session = new Session("12.0", null);
+            AddPolicy(false);
+            _session.Run("solution " + Path_("sol.sln"));
+            _session.Run("checkin add:" + Path_("app/sub/bad.cs"));
+            string[] rows = null;
+            _session.When(form => form.Text == "Source Analysis violations", form =>
+            {
+                rows = Session.Find<ListView>(form)[0].Items.Cast<ListViewItem>()
+                    .Select(item => string.Join("|", item.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(sub => sub.Text))).ToArray();
+                Session.Click(form, "Close");
+            });
+            _session.Run("activate 1");
+            Assert.Contains("app|" + Path_("app/sub/bad.cs") + "|1|SA1400|The class must have an access modifier.", rows);
+
+            _session.Run("checkin add:" + Path_("outside.cs"));
+            string[] files = null;
+            _session.When(form => form.Text == "Files not found in the current solution", form =>
+            {
+                files = Session.Find<ListBox>(form)[0].Items.Cast<string>().ToArray();
+                Session.Click(form, "Close");
+            });
+            _session.Run("activate 1");
+            Assert.Equal(new[] { Path_("outside.cs") }, files);
+        }
+
+        [Fact]
+        public void EvaluationUsesTheSettingsStoredWithThePolicy()
+        {
+            Run(nameof(EvaluationUsesTheSettingsStoredWithThePolicyBody));
+        }
+
+        private static void EvaluationUsesTheSettingsStoredWithThePolicyBody()
+        {
+            _session = new Session("12.0", null);
+            AddPolicy(false);
+            _session.Run("solution " + Path_("sol.sln"));
+            Assert.Contains("0 policy failures", _session.Run("checkin add:" + Path_("app/plain.cs")));
+            Assert.Contains("policy 1 edited", Edit("policy edit 1", true));
+            Assert.Contains("Source Analysis failed", _session.Run("checkin add:" + Path_("app/plain.cs")));
+        }
+    }
+}
