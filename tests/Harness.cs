@@ -195,6 +195,7 @@ namespace Sidekicks.Tests
         private readonly List<KeyValuePair<Func<Form, bool>, Action<Form>>> _steps = new List<KeyValuePair<Func<Form, bool>, Action<Form>>>();
         private readonly System.Threading.Timer _timer;
         private Exception _failure;
+        private int _unmatched;
 
         public Session()
             : this(Build.Hive, Harness.Bin(Build.Part, "Branorio.TeamFoundation.Sidekicks.VisualStudio.dll"))
@@ -280,7 +281,15 @@ namespace Sidekicks.Tests
             lock (_steps)
             {
                 Form top = Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Visible && form.IsHandleCreated);
-                if (_steps.Count > 0 && top != null && (bool)top.Invoke(_steps[0].Key, top))
+                bool matched = _steps.Count > 0 && top != null && (bool)top.Invoke(_steps[0].Key, top);
+                _unmatched = matched || top == null || !top.Modal ? 0 : _unmatched + 1;
+                if (_unmatched > 100)
+                {
+                    // A dialog that no step expects is closed after ten seconds, and the run fails.
+                    _failure = new TimeoutException("No step expected the window " + top.Text);
+                    top.BeginInvoke(new MethodInvoker(top.Close));
+                }
+                if (matched)
                 {
                     Action<Form> act = _steps[0].Value;
                     top.BeginInvoke(new MethodInvoker(() =>

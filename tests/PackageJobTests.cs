@@ -185,10 +185,19 @@ namespace Sidekicks.Tests
             Session session = new Session();
             session.Run("options EnableCodeReview=True");
             session.Connect();
-            session.Run("explore $/Proj/src");
-            session.When(form => Titled(form, "Select changesets for review - $/Proj/src"), form => Session.Click(form, "Cancel"));
+            // With nothing selected the dialog lists the changesets under the root; cancelled, the
+            // window is not shown.
+            int all = 0;
+            session.When(form => Titled(form, "Select changesets for review - $/"), form =>
+            {
+                all = Session.Find<ListView>(form)[0].Items.Count;
+                Session.Click(form, "Cancel");
+            });
             session.Run("run 0x102");
+            Assert.Equal(2, all);
             Assert.Contains("Code Review Sidekick [hidden]", session.Run("windows"));
+
+            session.Run("explore $/Proj/src");
 
             string[] listed = null;
             session.When(form => Titled(form, "Select changesets for review"), form =>

@@ -281,8 +281,9 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
                 return;
             }
 
-            // Used when the explorer has neither a single selected item nor a current folder.
-            var currentItemServerPath = "/$";
+            // The root, used when the explorer has neither a single selected item nor a current
+            // folder.
+            var currentItemServerPath = "$/";
             if (_versionControlExt.Explorer.SelectedItems.Length == 1)
             {
                 currentItemServerPath = _versionControlExt.Explorer.SelectedItems[0].SourceServerPath;
