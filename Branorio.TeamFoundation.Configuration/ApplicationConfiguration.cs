@@ -45,7 +45,7 @@ namespace Branorio.TeamFoundation.Configuration
             _retrieveUsers = _section == null ? RetrieveUsersOption.UserGroup : _section.RetrieveUsers;
         }
 
-        public static string GetPath(VisualStudioVersion version)
+        private static string GetPath(VisualStudioVersion version)
         {
             string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Branorio", "TF Sidekicks", version.ToString());
             return Path.Combine(folder, "Branorio.TeamFoundation.Sidekicks.config");

@@ -183,10 +183,7 @@ namespace Microsoft.VisualStudio.Shell
     {
         public OleMenuCmdEventArgs(object inParam, IntPtr outParam)
         {
-            InValue = inParam;
         }
-
-        public object InValue { get; private set; }
     }
 
     /// <summary>
