@@ -21,14 +21,11 @@ namespace Microsoft.TeamFoundation.Client
 
         public string Folder { get; private set; }
 
-        public bool Exists { get; private set; }
-
         public Records(string folder)
         {
             Folder = folder;
             _file = Path.Combine(folder, FileName);
-            Exists = File.Exists(_file);
-            if (Exists)
+            if (File.Exists(_file))
             {
                 foreach (string line in File.ReadAllLines(_file))
                 {
