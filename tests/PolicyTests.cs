@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -40,10 +41,10 @@ namespace Sidekicks.Tests
         }
 
         /// <summary>
-        /// Edits the policy in StyleCop's settings dialog: with documentation rules on or off and
-        /// OK, or cancelled.
+        /// Edits the policy in StyleCop's settings dialog: documentation rules turned on or off, or
+        /// left as they are, then OK or Cancel.
         /// </summary>
-        private static string Edit(string command, bool? documentationRules)
+        private static string Edit(string command, string button, bool? documentationRules = null)
         {
             _session.When(form => Session.Find<TreeView>(form).Length > 0, form =>
             {
@@ -53,14 +54,14 @@ namespace Sidekicks.Tests
                         .SelectMany(analyzer => analyzer.Nodes.Cast<TreeNode>()).First(node => node.Text == "Documentation Rules");
                     rules.Checked = documentationRules.Value;
                 }
-                Session.Click(form, documentationRules.HasValue ? "OK" : "Cancel");
+                Session.Click(form, button);
             });
             return _session.Run(command);
         }
 
-        private static string AddPolicy(bool? documentationRules)
+        private static string AddPolicy(string button, bool? documentationRules = null)
         {
-            return Edit("policy add " + Harness.Bin("002_BranorioTeamFoundationStyleCop", "Branorio.TeamFoundation.StyleCop.dll"), documentationRules);
+            return Edit("policy add " + Harness.Bin("002_BranorioTeamFoundationStyleCop", "Branorio.TeamFoundation.StyleCop.dll"), button, documentationRules);
         }
 
         [Fact]
@@ -72,13 +73,15 @@ namespace Sidekicks.Tests
         private static void EditKeepsTheSettingsOnOkAndLeavesThemOnCancelBody()
         {
             _session = new Session("12.0", null);
-            Assert.Contains("policy C# StyleCop not added", AddPolicy(null));
-            Assert.Contains("policy 1: C# StyleCop", AddPolicy(false));
+            Assert.Contains("policy C# StyleCop not added", AddPolicy("Cancel", false));
+            // StyleCop's defaults, accepted unchanged, make a policy; they hold documentation rules.
+            Assert.Contains("policy 1: C# StyleCop", AddPolicy("OK"));
             _session.Run("solution " + Path_("sol.sln"));
-            Assert.Contains("0 policy failures", _session.Run("checkin edit:" + Path_("app/plain.cs")));
+            Assert.Contains("Source Analysis failed", _session.Run("checkin edit:" + Path_("app/plain.cs")));
 
-            Assert.Contains("policy 1 kept as it was", Edit("policy edit 1", null));
-            Assert.Contains("0 policy failures", _session.Run("checkin edit:" + Path_("app/plain.cs")));
+            Assert.Contains("policy 1 kept as it was", Edit("policy edit 1", "Cancel", false));
+            Assert.Contains("policy 1 kept as it was", Edit("policy edit 1", "OK"));
+            Assert.Contains("Source Analysis failed", _session.Run("checkin edit:" + Path_("app/plain.cs")));
         }
 
         [Fact]
@@ -90,7 +93,7 @@ namespace Sidekicks.Tests
         private static void EvaluateAnalyzesTheAddedAndEditedCSharpFilesOfTheSolutionBody()
         {
             _session = new Session("12.0", null);
-            AddPolicy(false);
+            AddPolicy("OK", false);
             string noSolution = _session.Run("checkin edit:" + Path_("app/plain.cs"));
             Assert.Contains("1: C# StyleCop: Source Analysis policy cannot be evaluated with empty or no solution.", noSolution);
 
@@ -111,18 +114,22 @@ namespace Sidekicks.Tests
         private static void ActivateShowsTheViolationsPerProjectOrTheExternalFilesBody()
         {
             _session = new Session("12.0", null);
-            AddPolicy(false);
+            AddPolicy("OK", false);
             _session.Run("solution " + Path_("sol.sln"));
             _session.Run("checkin add:" + Path_("app/sub/bad.cs"));
             string[] rows = null;
+            bool pathFits = false;
             _session.When(form => form.Text == "Source Analysis violations", form =>
             {
-                rows = Session.Find<ListView>(form)[0].Items.Cast<ListViewItem>()
+                ListView list = Session.Find<ListView>(form)[0];
+                pathFits = list.Columns[1].Width >= TextRenderer.MeasureText(Path_("app/sub/bad.cs"), list.Font, Size.Empty, TextFormatFlags.NoPadding).Width;
+                rows = list.Items.Cast<ListViewItem>()
                     .Select(item => string.Join("|", item.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(sub => sub.Text))).ToArray();
                 Session.Click(form, "Close");
             });
             _session.Run("activate 1");
             Assert.Contains("app|" + Path_("app/sub/bad.cs") + "|1|SA1400|The class must have an access modifier.", rows);
+            Assert.True(pathFits, "the File column shows the whole path");
 
             _session.Run("checkin add:" + Path_("outside.cs"));
             string[] files = null;
@@ -144,10 +151,10 @@ namespace Sidekicks.Tests
         private static void EvaluationUsesTheSettingsStoredWithThePolicyBody()
         {
             _session = new Session("12.0", null);
-            AddPolicy(false);
+            AddPolicy("OK", false);
             _session.Run("solution " + Path_("sol.sln"));
             Assert.Contains("0 policy failures", _session.Run("checkin add:" + Path_("app/plain.cs")));
-            Assert.Contains("policy 1 edited", Edit("policy edit 1", true));
+            Assert.Contains("policy 1 edited", Edit("policy edit 1", "OK", true));
             Assert.Contains("Source Analysis failed", _session.Run("checkin add:" + Path_("app/plain.cs")));
         }
     }

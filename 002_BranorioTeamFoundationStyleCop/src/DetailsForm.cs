@@ -27,6 +27,8 @@ namespace Branorio.TeamFoundation.StyleCop
                     list.Items.Add(new ListViewItem(new[] { project.Key, file, violation.LineNumber.ToString(), violation.Violation.Rule.CheckId, violation.Message }));
                 }
             }
+            // The File column takes the width of its longest path.
+            list.AutoResizeColumn(1, ColumnHeaderAutoResizeStyle.ColumnContent);
             AddCloseButton(this, list);
         }
 

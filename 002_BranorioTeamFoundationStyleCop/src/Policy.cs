@@ -93,10 +93,10 @@ namespace Branorio.TeamFoundation.StyleCop {
             try {
                 string temporarySettingsPath = Path.GetTempFileName();
                 if (policyEditArgs.IsNew) {
-                    Trace.TraceInformation("Edit for new policy; file will be created at {0}", temporarySettingsPath);
-                    // For a new policy the temp file is removed, so the dialog starts from
-                    // StyleCop's default settings (it creates the file as it opens).
-                    DeleteFile(temporarySettingsPath);
+                    Trace.TraceInformation("Edit for new policy; empty settings written at {0}", temporarySettingsPath);
+                    // A new policy starts from StyleCop's empty settings, in a file that exists before
+                    // the dialog opens, so that a write by the dialog shows the settings were saved.
+                    WritableSettings.NewDocument().Save(temporarySettingsPath);
                 } else {
                     Trace.TraceInformation("Edit existing policy; edit settings file at {0}", temporarySettingsPath);
                     using (StreamWriter writer = File.CreateText(temporarySettingsPath)) {
@@ -104,15 +104,16 @@ namespace Branorio.TeamFoundation.StyleCop {
                         writer.Close();
                     }
                 }
+                DateTime writeTime = File.GetLastWriteTimeUtc(temporarySettingsPath);
                 StyleCopCore core = new StyleCopCore(null, null);
                 // DisplayUI must be on for ShowSettings to open the settings dialog.
                 core.Initialize(null, true);
                 core.WriteResultsCache = false;
                 core.DisplayUI = true;
                 try {
-                    // Cancelled or left unchanged, an existing policy keeps its settings and a
-                    // new policy is not added.
-                    if (!core.ShowSettings(temporarySettingsPath)) {
+                    // An existing policy keeps its settings when the dialog reports no change; a
+                    // new policy is accepted also if the dialog wrote the file.
+                    if (!core.ShowSettings(temporarySettingsPath) && (!policyEditArgs.IsNew || File.GetLastWriteTimeUtc(temporarySettingsPath) == writeTime)) {
                         return false;
                     }
                     using (StreamReader reader = new StreamReader(File.OpenRead(temporarySettingsPath))) {
