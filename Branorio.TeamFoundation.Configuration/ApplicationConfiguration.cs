@@ -23,26 +23,30 @@ namespace Branorio.TeamFoundation.Configuration
     /// <summary>
     /// The sidekicks configuration file of one Visual Studio version:
     /// &lt;ApplicationData&gt;/Branorio/TF Sidekicks/&lt;version&gt;/Branorio.TeamFoundation.Sidekicks.config.
-    /// Its "sidekicks" section holds the users option and the sidekicks; a missing file reads as
-    /// one without that section.
+    /// Its "sidekicks" section holds the users option and the sidekicks; a missing file or section
+    /// reads as an empty one, which Save writes.
     /// </summary>
     public class ApplicationConfiguration
     {
         private readonly System.Configuration.Configuration _configuration;
         private readonly SidekicksSection _section;
-        private RetrieveUsersOption _retrieveUsers;
 
         public ApplicationConfiguration(VisualStudioVersion version)
         {
             ExeConfigurationFileMap map = new ExeConfigurationFileMap { ExeConfigFilename = GetPath(version) };
             _configuration = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None);
             _section = _configuration.GetSection(SidekicksSection.Name) as SidekicksSection;
-            if (_section != null && !_section.ElementInformation.IsPresent)
+            if (_section == null)
             {
-                // A declared section that the file leaves out reads as an empty one.
-                _section = null;
+                _section = new SidekicksSection();
+                _configuration.Sections.Add(SidekicksSection.Name, _section);
             }
-            _retrieveUsers = _section == null ? RetrieveUsersOption.UserGroup : _section.RetrieveUsers;
+            if (!_section.ElementInformation.IsPresent)
+            {
+                // A section that the file leaves out, declared or not, is empty; setting its users
+                // option has Save write it.
+                _section.RetrieveUsers = RetrieveUsersOption.UserGroup;
+            }
         }
 
         private static string GetPath(VisualStudioVersion version)
@@ -51,28 +55,15 @@ namespace Branorio.TeamFoundation.Configuration
             return Path.Combine(folder, "Branorio.TeamFoundation.Sidekicks.config");
         }
 
-        /// <summary>
-        /// The configured sidekicks; null when the file has no sidekicks section.
-        /// </summary>
         public SidekickConfigurationCollection Sidekicks
         {
-            get { return _section == null ? null : _section.Sidekicks; }
+            get { return _section.Sidekicks; }
         }
 
         public RetrieveUsersOption RetrieveUsers
         {
-            get
-            {
-                return _retrieveUsers;
-            }
-            set
-            {
-                _retrieveUsers = value;
-                if (_section != null)
-                {
-                    _section.RetrieveUsers = value;
-                }
-            }
+            get { return _section.RetrieveUsers; }
+            set { _section.RetrieveUsers = value; }
         }
 
         /// <summary>

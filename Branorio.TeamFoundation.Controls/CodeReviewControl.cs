@@ -25,12 +25,15 @@ namespace Branorio.TeamFoundation.Controls
 
         public override void Initialize(TfsController controller)
         {
-            _history = new HistoryViewController(controller);
             LoadUsers(controller);
         }
 
+        /// <summary>
+        /// Takes the users and, for the changeset queries, the connection of that controller.
+        /// </summary>
         public override void LoadUsers(TfsController controller)
         {
+            _history = new HistoryViewController(controller);
             _users = controller.Users.UserList.ToList();
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -57,10 +58,10 @@ namespace Sidekicks.Tests
         {
             Session session = new Session();
             Assert.Contains("7 commands", session.Run("commands"));
-            // Without a sidekicks section the settings storage is left with its own defaults.
+            // Without a sidekicks section the section reads as empty: Load's defaults and UserGroup.
             string options = session.Run("options");
-            Assert.Contains("EnableDynamicHistoryFiles=False", options);
-            Assert.Contains("EnableSearch=True", options);
+            Assert.Contains("EnableDynamicHistoryFiles=True", options);
+            Assert.Contains("RetrieveUsersOption=UserGroup", options);
         }
 
         #endregion
@@ -220,6 +221,39 @@ namespace Sidekicks.Tests
 
         [Theory]
         [MemberData(nameof(Harness.BuildIds), MemberType = typeof(Harness))]
+        public void ANewConnectionsUsersAndChangesetsReachTheOpenCodeReviewWindow(string build)
+        {
+            string folder = Harness.NewServer();
+            Directory.CreateDirectory(Path.Combine(folder, "srv2/Proj/src"));
+            File.WriteAllText(Path.Combine(folder, "srv2/records.tsv"), "user\tasmith\tAnn Smith\nchangeset\t7\tasmith\t2026-12-03T10:00:00\tOther\nchange\t7\tAdd\t$/Proj/src/c.cs\n");
+            Run(build, folder, nameof(NewConnectionBody));
+        }
+
+        private static void NewConnectionBody()
+        {
+            Session session = new Session();
+            session.Run("options EnableCodeReview=True RetrieveUsersOption=UserGroup");
+            session.Connect();
+            session.Run("run 0x10D");
+            session.Run("options RetrieveUsersOption=Foreground");
+            session.Run("disconnect");
+            session.Run("connect " + new Uri(Path.Combine(Session.Folder, "srv2") + "/").AbsoluteUri + " Proj");
+            session.Run("explore $/Proj/src");
+            string[] users = null;
+            string[] listed = null;
+            session.When(form => Titled(form, "Select changesets for review"), form =>
+            {
+                users = Session.Find<ComboBox>(form)[0].Items.Cast<string>().ToArray();
+                listed = Session.Find<ListView>(form)[0].Items.Cast<ListViewItem>().Select(item => item.Text).ToArray();
+                Session.Click(form, "Cancel");
+            });
+            session.Run("run 0x102");
+            Assert.Equal(new[] { "(all users)", "asmith" }, users);
+            Assert.Equal(new[] { "7" }, listed);
+        }
+
+        [Theory]
+        [MemberData(nameof(Harness.BuildIds), MemberType = typeof(Harness))]
         public void CodeReviewSidekickCommandOpensItsWindow(string build)
         {
             string folder = Harness.NewServer();
@@ -364,9 +398,10 @@ namespace Sidekicks.Tests
         [MemberData(nameof(Harness.BuildIds), MemberType = typeof(Harness))]
         public void OptionsChangeVisibilityAndAreReadBackAtTheNextStart(string build)
         {
+            // No configuration file: closing writes one, and the options still apply at the next start.
             string folder = Harness.NewServer();
-            Harness.Configure(folder, build, "UserGroup", Harness.Sidekick(build, "Review"));
             Run(build, folder, nameof(OptionsBody));
+            Assert.True(File.Exists(Harness.ConfigurationFile(folder, Harness.Builds[build])));
             Run(build, folder, nameof(OptionsNextStartBody));
         }
 
@@ -381,6 +416,8 @@ namespace Sidekicks.Tests
             session.Run("context on");
             Assert.Contains("0x100 visible", session.Run("commands"));
             session.Run("options EnableSearch=False");
+            session.Run("quit");
+            Assert.DoesNotContain("Error saving configuration", session.TraceText);
         }
 
         private static void OptionsNextStartBody()

@@ -175,6 +175,7 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
 
                             uiShell.SetWaitCursor();
                             RetrieveUsers();
+                            LoadUsers();
                         }
                 }
             }
