@@ -53,7 +53,7 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
         TeamFoundationContext _teamContext;
         ApplicationConfiguration _configuration;
         /// <summary>
-        /// Stays null when configuration failed to load or has no sidekicks, because only
+        /// Stays null when configuration failed to load, because only
         /// InitializeDynamicCommands creates the list.
         /// </summary>
         List<BaseSidekickControl> _controls;
@@ -279,8 +279,8 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
         }
 
         /// <summary>
-        /// A load failure leaves _configuration null or stops early, and in both cases
-        /// SettingsStorage is not loaded from it.
+        /// A load failure leaves _configuration null, and SettingsStorage is not loaded from
+        /// it.
         /// </summary>
         private void LoadSettings()
         {

@@ -71,8 +71,8 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
     private TeamFoundationContext _teamContext;
     private ApplicationConfiguration _configuration;
     /// <summary>
-    /// Stays null when no dynamic sidekicks were loaded; SaveConfiguration walks it whenever a
-    /// configuration exists.
+    /// Created by InitializeDynamicCommands once a configuration has loaded; SaveConfiguration
+    /// walks it whenever a configuration exists.
     /// </summary>
     private List<BaseSidekickControl> _controls;
 
@@ -436,7 +436,7 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
 
     private void InitializeDynamicCommands(IVsUIShell uiShell, OleMenuCommandService mcs)
     {
-      // Without configured sidekicks _controls stays null.
+      // Without a configuration _controls stays null.
       if (_configuration == null || _configuration.Sidekicks == null)
         return;
 
@@ -510,8 +510,8 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
     {
       try
       {
-        // A configuration that loads but has no sidekicks returns early, so the settings storage
-        // is left unloaded and keeps whatever it already held.
+        // A configuration that fails to load leaves the settings storage unloaded, keeping
+        // whatever it already held.
         _configuration = new ApplicationConfiguration(VisualStudioVersion.Vs2013);
 
         if (_configuration.Sidekicks == null)
