@@ -42,9 +42,9 @@ namespace RegisterPackage
 			catch (Exception e)
 			{
 				Console.WriteLine("Failed to register package:" + e.Message);
+				return 1;
 			}
-			// Always returns 0, even after an exception or a timeout. Only the printed text shows
-			// failure.
+			// Returns 0 also after a timeout; only the printed text shows that failure.
 			return 0;
 		}
 
