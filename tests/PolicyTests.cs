@@ -103,6 +103,12 @@ namespace Sidekicks.Tests
                 _session.Run("checkin edit:" + Path_("app/plain.cs") + " add:" + Path_("outside.cs")));
             // Deletes, folders and other files are skipped.
             Assert.Contains("0 policy failures", _session.Run("checkin delete:" + Path_("app/sub/bad.cs") + " edit:" + Path_("app/sub") + " edit:" + Path_("app/notes.txt")));
+
+            // The same project in a solution folder is analyzed too.
+            File.WriteAllText(Path_("nested.sln"), "Project(\"{2150E333-8FDC-42A3-9474-1A3956D46DE8}\") = \"libs\", \"libs\", \"{22222222-2222-2222-2222-222222222222}\"\nEndProject\n" +
+                File.ReadAllText(Path_("sol.sln")) + "Global\n\tGlobalSection(NestedProjects) = preSolution\n\t\t{11111111-1111-1111-1111-111111111111} = {22222222-2222-2222-2222-222222222222}\n\tEndGlobalSection\nEndGlobal\n");
+            _session.Run("solution " + Path_("nested.sln"));
+            Assert.Contains("1: C# StyleCop: Source Analysis failed", _session.Run("checkin add:" + Path_("app/sub/bad.cs")));
         }
 
         [Fact]

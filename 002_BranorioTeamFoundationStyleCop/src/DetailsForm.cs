@@ -23,7 +23,7 @@ namespace Branorio.TeamFoundation.StyleCop
             {
                 foreach (ViolationEventArgs violation in project.Value)
                 {
-                    string file = violation.SourceCode != null ? violation.SourceCode.Path : violation.Element.Document.SourceCode.Path;
+                    string file = violation.SourceCode != null ? violation.SourceCode.Path : violation.Element != null ? violation.Element.Document.SourceCode.Path : "N/A";
                     list.Items.Add(new ListViewItem(new[] { project.Key, file, violation.LineNumber.ToString(), violation.Violation.Rule.CheckId, violation.Message }));
                 }
             }

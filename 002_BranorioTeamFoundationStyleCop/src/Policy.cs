@@ -196,8 +196,8 @@ namespace Branorio.TeamFoundation.StyleCop {
             _externalFiles = new List<string>();
 
             try {
-                // No solution?
-                if (this._dte.Solution == null || this._dte.Solution.Projects.Count == 0) {
+                // No solution, or no DTE to ask for one?
+                if (this._dte == null || this._dte.Solution == null || this._dte.Solution.Projects.Count == 0) {
                     return new PolicyFailure[] { new PolicyFailure("Source Analysis policy cannot be evaluated with empty or no solution.", this) };
                 }
 
@@ -207,9 +207,10 @@ namespace Branorio.TeamFoundation.StyleCop {
                 for (int i = 1; i < _dte.Solution.Projects.Count + 1; i++) {
                     Project proj = _dte.Solution.Projects.Item(i);
                     Trace.TraceInformation("Evaluate project {0} {1}", proj.FileName, proj.Kind);
-                    // Only projects of this Kind, compared case-insensitively, are collected;
-                    // files in any other project are treated as external.
-                    if (string.Compare("{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}", proj.Kind, true) == 0) {
+                    // Only C# projects and solution folders, whose sub-projects are walked with
+                    // their files, are collected (Kind compared case-insensitively); files in any
+                    // other project are treated as external.
+                    if (string.Compare("{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}", proj.Kind, true) == 0 || string.Compare("{66A26720-8FB5-11D2-AA7E-00C04F79EFBC}", proj.Kind, true) == 0) {
                         // Projects are keyed by Name, so two projects with the same name make Add
                         // throw.
                         projects.Add(proj.Name, GetProjectFiles(proj));
@@ -371,8 +372,12 @@ namespace Branorio.TeamFoundation.StyleCop {
             string violation = e.Violation.Rule.CheckId + ": " + e.Message;
            
             Trace.TraceInformation("OnViolationEncountered {0}, {1}, {2}", fileName, e.LineNumber, violation);
-            // Need to get project from filename
-            string projectName = _fileProjectMap[fileName.ToLower()];
+            // Need to get project from filename; a violation with no file of the check-in is
+            // listed under its placeholder name.
+            string projectName;
+            if (!_fileProjectMap.TryGetValue(fileName.ToLower(), out projectName)) {
+                projectName = fileName;
+            }
             // Violations are grouped by project name so the details form can list them per
             // project.
             if (!this._violations.ContainsKey(projectName)) {

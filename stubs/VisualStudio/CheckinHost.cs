@@ -17,6 +17,9 @@ namespace Microsoft.VisualStudio
         private const string FolderKind = "{6BB5F8EF-4483-11D3-8BCF-00C04F8EC28C}";
         private const string FileKind = "{6BB5F8EE-4483-11D3-8BCF-00C04F8EC28C}";
         private const string CSharpKind = "{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}";
+        private const string SolutionFolderType = "{2150E333-8FDC-42A3-9474-1A3956D46DE8}";
+        private const string SolutionFolderKind = "{66A26720-8FB5-11D2-AA7E-00C04F79EFBC}";
+        private const string SubProjectKind = "{EA6618E8-6E24-4528-94BE-6889FE16485C}";
 
         private readonly List<byte[]> _policies = new List<byte[]>();
         private readonly List<PolicyFailure> _failures = new List<PolicyFailure>();
@@ -26,21 +29,41 @@ namespace Microsoft.VisualStudio
 
         /// <summary>
         /// DTE's Solution for a .sln file: its projects, and each C# project's Compile items as
-        /// project items nested in their folders.
+        /// project items nested in their folders. A project that NestedProjects puts in a solution
+        /// folder is, as in DTE, not among the solution's projects but the sub-project of an item of
+        /// that folder.
         /// </summary>
         private void OpenSolution(string path)
         {
             path = Path.GetFullPath(path);
+            string[] lines = File.ReadAllLines(path);
             List<Project> projects = new List<Project>();
-            Regex line = new Regex("^Project\\(\"(?<kind>[^\"]+)\"\\)\\s*=\\s*\"(?<name>[^\"]+)\",\\s*\"(?<file>[^\"]+)\"");
-            foreach (Match project in File.ReadAllLines(path).Select(text => line.Match(text)).Where(match => match.Success))
+            Dictionary<string, Project> byGuid = new Dictionary<string, Project>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, List<ProjectItem>> folderItems = new Dictionary<string, List<ProjectItem>>(StringComparer.OrdinalIgnoreCase);
+            Regex line = new Regex("^Project\\(\"(?<kind>[^\"]+)\"\\)\\s*=\\s*\"(?<name>[^\"]+)\",\\s*\"(?<file>[^\"]+)\",\\s*\"(?<guid>[^\"]+)\"");
+            foreach (Match project in lines.Select(text => line.Match(text)).Where(match => match.Success))
             {
                 string kind = project.Groups["kind"].Value;
                 string name = project.Groups["name"].Value;
                 string file = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(path), project.Groups["file"].Value.Replace('\\', '/')));
                 ProjectItems items = Items(string.Equals(kind, CSharpKind, StringComparison.OrdinalIgnoreCase) ? CompileItems(file) : new string[0], Path.GetDirectoryName(file));
-                projects.Add(Proxy.Of<Project>((member, args) =>
+                if (string.Equals(kind, SolutionFolderType, StringComparison.OrdinalIgnoreCase))
+                {
+                    kind = SolutionFolderKind;
+                    items = Collection<ProjectItems, ProjectItem>(folderItems[project.Groups["guid"].Value] = new List<ProjectItem>());
+                }
+                projects.Add(byGuid[project.Groups["guid"].Value] = Proxy.Of<Project>((member, args) =>
                     member == "get_Kind" ? kind : member == "get_Name" ? name : member == "get_FileName" ? file : (object)items));
+            }
+            Regex nested = new Regex("^\\s*(?<child>\\{[^}]+\\})\\s*=\\s*(?<parent>\\{[^}]+\\})\\s*$");
+            foreach (Match pair in lines.SkipWhile(text => !text.Contains("GlobalSection(NestedProjects)")).TakeWhile(text => !text.Contains("EndGlobalSection"))
+                .Select(text => nested.Match(text)).Where(match => match.Success))
+            {
+                Project child = byGuid[pair.Groups["child"].Value];
+                projects.RemoveAll(project => ReferenceEquals(project, child));
+                folderItems[pair.Groups["parent"].Value].Add(Proxy.Of<ProjectItem>((member, args) =>
+                    member == "get_FileCount" ? (short)1 : member == "get_FileNames" ? child.FileName : member == "get_Kind" ? SubProjectKind :
+                    member == "get_SubProject" ? child : (object)null));
             }
             _solution = Proxy.Of<Solution>((member, args) => member == "get_FileName" ? path : (object)Collection<Projects, Project>(projects));
             _out.WriteLine("opened {0}: {1} projects", path, projects.Count);
