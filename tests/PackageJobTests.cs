@@ -132,6 +132,7 @@ namespace Sidekicks.Tests
         {
             string folder = Harness.NewServer();
             Harness.Configure(folder, build, "UserGroup", Harness.Sidekick(build, "Review"));
+            Directory.CreateDirectory(Path.Combine(folder, "srv2/Proj"));
             Run(build, folder, nameof(SearchBody));
         }
 
@@ -166,6 +167,11 @@ namespace Sidekicks.Tests
             Assert.Equal("Look in: $/Proj/src", look);
             Assert.Equal(new[] { "$/Proj/src/a.cs", "$/Proj/src/b.cs", "$/Proj/src/old.cs" }, found);
             Assert.Contains("explorer navigated to $/Proj/src/b.cs", output);
+
+            // On a server where this user has no workspace the dialog does not open.
+            session.Run("connect " + new Uri(Path.Combine(Session.Folder, "srv2") + "/").AbsoluteUri + " Proj");
+            Assert.Contains("ran 0x100", session.Run("run 0x100"));
+            Assert.Contains("0x100 visible disabled", session.Run("commands"));
         }
 
         #endregion
@@ -250,6 +256,16 @@ namespace Sidekicks.Tests
             session.Run("run 0x102");
             Assert.Equal(new[] { "(all users)", "asmith" }, users);
             Assert.Equal(new[] { "7" }, listed);
+
+            // Switched straight back to the first server, with no disconnect between.
+            session.Connect();
+            session.When(form => Titled(form, "Select changesets for review"), form =>
+            {
+                listed = Session.Find<ListView>(form)[0].Items.Cast<ListViewItem>().Select(item => item.Text).ToArray();
+                Session.Click(form, "Cancel");
+            });
+            session.Run("run 0x102");
+            Assert.Equal(new[] { "2", "1" }, listed);
         }
 
         [Theory]
@@ -279,6 +295,9 @@ namespace Sidekicks.Tests
         {
             string folder = Harness.NewServer();
             Harness.Configure(folder, build, "UserGroup", Harness.Sidekick(build, "Review"));
+            Directory.CreateDirectory(Path.Combine(folder, "srv/Proj/BuildProcessTemplates"));
+            File.WriteAllText(Path.Combine(folder, "srv/Proj/BuildProcessTemplates/Default.xaml"), "<Activity />\n");
+            Harness.Records(folder, "change\t1\tAdd\t$/Proj/BuildProcessTemplates/Default.xaml", "build\tProj\tGated\t$/Proj/BuildProcessTemplates/Default.xaml");
             Run(build, folder, nameof(BuildTypeBody));
         }
 
@@ -320,6 +339,13 @@ namespace Sidekicks.Tests
             session.Run("disconnect");
             session.Connect();
             Assert.Equal("off off off off", States(session));
+
+            // The 2013 builds take the definition's process file, and open it under its own name.
+            if (!Session.Build.IsVisualStudio2005)
+            {
+                session.Run("teamnode Gated");
+                Assert.Contains("/Proj/Gated/Default.xaml", session.Run("run 0x103"));
+            }
         }
 
         #endregion

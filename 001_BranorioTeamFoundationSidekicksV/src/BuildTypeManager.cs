@@ -181,8 +181,9 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
                     return true;
                 }
 
-                // Cached as checked in before the get, so any early return leaves that status.
-                _buildTypesStatus[buildTypeServerPath] = BuildTypeSccStatus.CheckedIn; // for now
+                // Dropped from the cache before the get, so any early return leaves the status to
+                // the server.
+                _buildTypesStatus.Remove(buildTypeServerPath);
                 GetRequest gr = new GetRequest(buildTypeServerPath, RecursionType.None, VersionSpec.Latest);
                 GetStatus status = null;
                 // The preview run writes nothing. Failures, conflicts or warnings abort the

@@ -77,10 +77,10 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
         /// </summary>
         protected override void Dispose(bool disposing)
         {
-            base.Dispose(disposing);
-
             if (disposing)
                 EndMonitoringPackageSelection();
+
+            base.Dispose(disposing);
         }
 
         /// <summary>

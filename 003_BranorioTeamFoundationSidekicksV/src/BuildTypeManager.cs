@@ -19,7 +19,8 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
         private TeamFoundationContext _context;
         /// <summary>
         /// Status cache keyed by the process file's server path; entries are overwritten by
-        /// Checkout and Commit and dropped wholesale by ClearCache on reconnect.
+        /// Checkout and Commit, dropped by a checkout that fails, and dropped wholesale by
+        /// ClearCache on reconnect.
         /// </summary>
         private Dictionary<string, BuildTypeSccStatus> _buildTypesStatus;
 
@@ -229,7 +230,9 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
                     _buildTypesStatus[buildTypePath] = BuildTypeSccStatus.CheckedOutLocally;
                     return true;
                 }
-                _buildTypesStatus[buildTypePath] = BuildTypeSccStatus.CheckedIn;
+                // Until the edit is pended the status is unknown, so a failed checkout leaves it
+                // to the server.
+                _buildTypesStatus.Remove(buildTypePath);
 
                 var req = new GetRequest(buildTypePath, RecursionType.None, VersionSpec.Latest);
                 // The preview pass does nothing on disk and aborts on any failure, conflict or
@@ -310,9 +313,9 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
         {
             var editPath = this.ProjectLocalPath;
             editPath = Path.Combine(editPath, BuildTypeName);
-            // Opens only a file named TFSBuild.proj under the build type's folder; when it is
+            // Opens the process file, under its own name, in the build type's folder; when it is
             // missing, nothing happens.
-            editPath = Path.Combine(editPath, "TFSBuild.proj");
+            editPath = Path.Combine(editPath, Path.GetFileName(BuildTypeServerPath));
             if (!File.Exists(editPath))
             {
                 return;

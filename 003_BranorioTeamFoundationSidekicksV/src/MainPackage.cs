@@ -285,11 +285,11 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
     /// <param name="disposing"></param>
     protected override void Dispose(bool disposing)
     {
-      base.Dispose(disposing);
       // Unadvising matters because the shell otherwise keeps a reference to this package as an
-      // event sink.
+      // event sink; it runs before the base disposal releases the services it asks for.
       if (disposing)
         EndMonitoringPackageSelection();
+      base.Dispose(disposing);
     }
     #region Package Members
     /////////////////////////////////////////////////////////////////////////////

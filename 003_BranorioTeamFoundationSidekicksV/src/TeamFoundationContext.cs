@@ -73,6 +73,7 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
             _buildTypeManager = new BuildTypeManager(this);
 
             _backgroundWorker = new BackgroundWorker();
+            _backgroundWorker.WorkerSupportsCancellation = true;
             _backgroundWorker.DoWork += backgroundWorker_DoWork;
             _backgroundWorker.RunWorkerCompleted += backgroundWorker_RunWorkerCompleted;
         }
@@ -144,9 +145,10 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
             }
             else
             {
-                // Initialization runs only on the first context change after a disconnect;
-                // switching projects on the same server keeps the existing controller.
-                if (_teamServerWrapper == null)
+                // Initialization runs on the first context change after a disconnect and on a
+                // switch to another server; switching projects on the same server keeps the
+                // existing controller.
+                if (_teamServerWrapper == null || _teamServerWrapper.Server.Uri != _teamServerExt.ActiveProjectContext.DomainUri)
                 {
                     const string traceMessage = "TFS Server connected; initializing";
                     Trace.TraceInformation(traceMessage);
@@ -223,6 +225,7 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
                 return string.Empty;
 
             var hierarchy = Marshal.GetObjectForIUnknown(pHier) as IVsHierarchy;
+            Marshal.Release(pHier);
             if (hierarchy == null)
                 return string.Empty;
 

@@ -16,12 +16,14 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Commands
         TeamFoundationContext _context;
 
         /// <summary>
-        /// Enabled is recomputed on each execution, yet the dialog still opens on this run. With
+        /// Enabled is recomputed on each execution, and the dialog opens only when it holds. With
         /// nothing selected, the search starts from an empty path as a file.
         /// </summary>
         protected override void OnCommandExecute(OleMenuCmdEventArgs args)
         {
             Enabled = _context.VersionControlExt != null && _context.VersionControlExt.Explorer.Connected && _context.VersionControlExt.Explorer.Workspace != null;
+            if (!Enabled)
+                return;
 
             using (FormSearchItem dialog = new FormSearchItem())
             {

@@ -112,9 +112,10 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Settings
             // Stored first so that later RetrieveUsersOption changes reach this configuration even
             // when the key is missing.
             _configuration = configuration;
+            RegistryKey settingsKey = null;
             try
             {
-                RegistryKey settingsKey = Registry.CurrentUser.OpenSubKey(cOptionsPageRegistryKey, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                settingsKey = Registry.CurrentUser.OpenSubKey(cOptionsPageRegistryKey, RegistryKeyPermissionCheck.ReadWriteSubTree);
                 // No key means nothing has been saved yet, so defaults are applied and the method
                 // returns.
                 if (settingsKey == null)
@@ -161,6 +162,13 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Settings
                 // Any failure, including a denied open, is rethrown as ApplicationException with
                 // the original as the inner exception.
                 throw new ApplicationException("Failed to open package settings registry key", ex);
+            }
+            finally
+            {
+                if (settingsKey != null)
+                {
+                    settingsKey.Close();
+                }
             }
         }
 

@@ -14,9 +14,11 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Commands
 
     protected override void OnCommandExecute(OleMenuCmdEventArgs args)
     {
-      // The enabled state is worked out when the command runs, but the code below does not read it
-      // and goes on regardless.
+      // The enabled state is worked out when the command runs; without a connected explorer and
+      // its workspace the dialog does not open.
       Enabled = _context.VersionControlExt != null && _context.VersionControlExt.Explorer.Connected && _context.VersionControlExt.Explorer.Workspace != null;
+      if (!Enabled)
+        return;
 
       using (FormSearchItem searchDlg = new FormSearchItem())
       {

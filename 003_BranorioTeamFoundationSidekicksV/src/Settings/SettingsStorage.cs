@@ -132,11 +132,12 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Settings
         public void Load(ApplicationConfiguration configuration)
         {
             _configuration = configuration;
+            RegistryKey packageSettingsRegistryKey = null;
             try
             {
                 // Opened with write permission although only read here; a missing key returns null
                 // rather than throwing.
-                var packageSettingsRegistryKey = Registry.CurrentUser.OpenSubKey(cOptionsPageRegistryKey, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                packageSettingsRegistryKey = Registry.CurrentUser.OpenSubKey(cOptionsPageRegistryKey, RegistryKeyPermissionCheck.ReadWriteSubTree);
 
                 if (packageSettingsRegistryKey == null)
                 {
@@ -184,6 +185,13 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Settings
             catch (Exception ex)
             {
                 throw new ApplicationException("Failed to open package settings registry key", ex);
+            }
+            finally
+            {
+                if (packageSettingsRegistryKey != null)
+                {
+                    packageSettingsRegistryKey.Close();
+                }
             }
         }
 
