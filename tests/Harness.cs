@@ -105,9 +105,9 @@ namespace Sidekicks.Tests
             File.AppendAllText(Path.Combine(folder, "srv/records.tsv"), string.Join("\n", lines) + "\n");
         }
 
-        public static string ServerUrl(string folder)
+        public static string ServerUrl(string folder, string server = "srv")
         {
-            return new Uri(Path.Combine(folder, "srv") + "/").AbsoluteUri;
+            return new Uri(Path.Combine(folder, server) + "/").AbsoluteUri;
         }
 
         public static string ConfigurationFile(string folder, Build build)
@@ -245,9 +245,9 @@ namespace Sidekicks.Tests
             return _output.ToString().Substring(start);
         }
 
-        public string Connect()
+        public string Connect(string server = "srv")
         {
-            return Run("connect " + Harness.ServerUrl(Folder) + " Proj");
+            return Run("connect " + Harness.ServerUrl(Folder, server) + " Proj");
         }
 
         public static void Pump()

@@ -169,7 +169,7 @@ namespace Sidekicks.Tests
             Assert.Contains("explorer navigated to $/Proj/src/b.cs", output);
 
             // On a server where this user has no workspace the dialog does not open.
-            session.Run("connect " + new Uri(Path.Combine(Session.Folder, "srv2") + "/").AbsoluteUri + " Proj");
+            session.Connect("srv2");
             Assert.Contains("ran 0x100", session.Run("run 0x100"));
             Assert.Contains("0x100 visible disabled", session.Run("commands"));
         }
@@ -243,7 +243,7 @@ namespace Sidekicks.Tests
             session.Run("run 0x10D");
             session.Run("options RetrieveUsersOption=Foreground");
             session.Run("disconnect");
-            session.Run("connect " + new Uri(Path.Combine(Session.Folder, "srv2") + "/").AbsoluteUri + " Proj");
+            session.Connect("srv2");
             session.Run("explore $/Proj/src");
             string[] users = null;
             string[] listed = null;
