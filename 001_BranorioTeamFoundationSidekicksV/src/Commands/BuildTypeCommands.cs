@@ -45,7 +45,7 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Commands
     public class BuildTypeCheckoutCommand : BuildTypeCommand
     {
         public BuildTypeCheckoutCommand(IVsUIShell uiShell)
-            : base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, (int)PkgConstants.cmdidCheckoutBuildType)
+            : base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, CommandIDs.cmdIDBuildTypeCheckout)
         {
         }
 
@@ -71,7 +71,7 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Commands
     public class BuildTypeCheckinCommand : BuildTypeCommand
     {
         public BuildTypeCheckinCommand(IVsUIShell uiShell)
-            : base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, (int)PkgConstants.cmdidCheckinBuildType)
+            : base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, CommandIDs.cmdIDBuildTypeCheckin)
         {
         }
 

@@ -65,7 +65,7 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Commands
         /// The command lives in the explorer command set and is always marked supported; visibility
         /// is managed by the package.
         /// </summary>
-        public SearchSceCommand(IVsUIShell uiShell) : base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, (int)PkgConstants.cmdidSearchSce)
+        public SearchSceCommand(IVsUIShell uiShell) : base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, CommandIDs.cmdIDSearchSce)
         {
             _command.Supported = Supported = true;
         }

@@ -22,7 +22,7 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Commands
         /// ctor
         /// </summary>
         public ShowCodeReviewCommand(IVsUIShell uiShell)
-            : base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, 258)
+            : base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, CommandIDs.cmdIDShowCodeReview)
         {
             // Marked supported both in the flag and on the menu command. Visible and Enabled stay
             // false until they are set through the base properties, and ExecuteCommand ignores the

@@ -22,7 +22,7 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Commands
 
         #region Construction
 
-        public ShowCodeReviewSidekickCommand(IVsUIShell uiShell) : base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, (int)PkgConstants.cmdidCodeReviewSidekick)
+        public ShowCodeReviewSidekickCommand(IVsUIShell uiShell) : base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, CommandIDs.cmdIDCodeReviewSidekick)
         {
             _command.Supported = Supported = true;
         }

@@ -53,11 +53,11 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Commands
     }
 
     /// <summary>
-    /// The command ID 256 and the one used by ShowCodeReviewCommand (258) share a command set, so
-    /// each must be unique within it.
+    /// cmdIDSearchSce and the ID used by ShowCodeReviewCommand (cmdIDShowCodeReview) share a
+    /// command set, so each must be unique within it.
     /// </summary>
     public SearchSceCommand(IVsUIShell uiShell)
-      : base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, 256)
+      : base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, CommandIDs.cmdIDSearchSce)
     {
       _command.Supported = Supported = true;
     }

@@ -8,7 +8,7 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Commands
     private TeamFoundationContext _context;
 
     public ShowCodeReviewCommand(IVsUIShell uiShell)
-      : base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, 258)
+      : base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, CommandIDs.cmdIDShowCodeReview)
     {
       // Supported is set on both the wrapper and the underlying menu command.
       _command.Supported = Supported = true;

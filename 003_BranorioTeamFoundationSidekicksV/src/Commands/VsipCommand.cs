@@ -145,7 +145,7 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Commands
 	public class BuildTypeCheckoutCommand : BuildTypeCommand
 	{
 		public BuildTypeCheckoutCommand(IVsUIShell uiShell)
-			: base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, 259)
+			: base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, CommandIDs.cmdIDBuildTypeCheckout)
 		{
 		}
 
@@ -167,7 +167,7 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Commands
 	public class BuildTypeCheckinCommand : BuildTypeCommand
 	{
 		public BuildTypeCheckinCommand(IVsUIShell uiShell)
-			: base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, 260)
+			: base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, CommandIDs.cmdIDBuildTypeCheckin)
 		{
 		}
 
@@ -190,7 +190,7 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Commands
 	public class BuildTypeUndoCommand : BuildTypeCommand
 	{
 		public BuildTypeUndoCommand(IVsUIShell uiShell)
-			: base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, 261)
+			: base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, CommandIDs.cmdIDBuildTypeUndo)
 		{
 		}
 
@@ -211,7 +211,7 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Commands
 	public class BuildTypeEditCommand : BuildTypeCommand
 	{
 		public BuildTypeEditCommand(IVsUIShell uiShell)
-			: base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, 262)
+			: base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, CommandIDs.cmdIDBuildTypeEdit)
 		{
 		}
 
@@ -232,7 +232,7 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Commands
 		TeamFoundationContext _context;
 
 		public ShowCodeReviewSidekickCommand(IVsUIShell uiShell)
-			: base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, 269)
+			: base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, CommandIDs.cmdIDCodeReviewSidekick)
 		{
 			_command.Supported = Supported = true;
 		}
@@ -257,7 +257,7 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio.Commands
 		TeamFoundationContext _context;
 
 		public ShowSidekickCommand(IVsUIShell uiShell, int instanceId, BaseSidekickControl control, string text)
-			: base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, 270 + instanceId)
+			: base(uiShell, GuidList.guidTfsArtifactExplorerCmdSet, CommandIDs.cmdIDPlaceholder + instanceId)
 		{
 			_command.Supported = Supported = true;
 			_command.Text = text;
