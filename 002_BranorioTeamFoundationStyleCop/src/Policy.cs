@@ -294,8 +294,8 @@ namespace Branorio.TeamFoundation.StyleCop {
                     }
                     File.Delete(settingsFile);
                 }
-            } catch (Exception e1) {
-                Trace.TraceError("Error removing solution definitions file {0} \r\n {1}", e1.Message, e1.StackTrace);
+            } catch (Exception e) {
+                Trace.TraceError("Error removing solution definitions file {0} \r\n {1}", e.Message, e.StackTrace);
                 // Cannot make changes here, this is part of the solution and we should not alter it during the
                 // chekin process
                 settingsFile = Path.GetTempFileName();

@@ -176,8 +176,8 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
         private string GetBuildTypePath(string project, string buildTypeName)
         {
             var buildServer = (IBuildServer)_context.TeamFoundationController.Server.Server.GetService(typeof(IBuildServer));
-            var bd = buildServer.GetBuildDefinition(project, buildTypeName);
-            return bd.Process.ServerPath;
+            var buildDefinition = buildServer.GetBuildDefinition(project, buildTypeName);
+            return buildDefinition.Process.ServerPath;
         }
 
         /// <summary>

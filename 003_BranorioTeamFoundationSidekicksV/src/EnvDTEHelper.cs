@@ -21,7 +21,7 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
             {
                 // Uses the file version of the assembly that defines the package, so each product
                 // version gets its own folder.
-                string fileName = (package.GetType().Assembly).Location;
+                string fileName = package.GetType().Assembly.Location;
                 FileVersionInfo fvi = FileVersionInfo.GetVersionInfo(fileName);
                 string productVersion = fvi.ProductVersion;
                 // For example, product version 1.2 gives ApplicationData\TFSSidekicks\1.2.

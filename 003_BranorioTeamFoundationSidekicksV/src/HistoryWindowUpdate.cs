@@ -28,8 +28,6 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
 			if (_historyExt.ActiveWindow == null)
 				return false;
 
-			Type t = _historyExt.ActiveWindow.GetType();
-			PropertyInfo propInfo2 = t.GetProperty("ToolWindowHistory", BindingFlags.Instance | BindingFlags.NonPublic);
 			IVsWindowFrame vsFrame = _historyExt.ActiveWindow.VsWindowFrame;
 
 			if (vsFrame == null)
@@ -48,23 +46,23 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
 		/// </summary>
 		public void Perform(VersionControlServer server, VersionControlExplorerItem sourceControlItem)
 		{
-			Type t = _historyExt.ActiveWindow.GetType();
-			PropertyInfo propInfo2 = t.GetProperty("History", BindingFlags.Instance | BindingFlags.NonPublic);
+			Type windowType = _historyExt.ActiveWindow.GetType();
+			PropertyInfo property = windowType.GetProperty("History", BindingFlags.Instance | BindingFlags.NonPublic);
 
-			object History = propInfo2.GetValue(_historyExt.ActiveWindow, null);
+			object history = property.GetValue(_historyExt.ActiveWindow, null);
 
-			propInfo2 = (History.GetType()).GetProperty("ItemPath", BindingFlags.Instance | BindingFlags.Public);
-			propInfo2.SetValue(History, sourceControlItem.SourceServerPath, null);
+			property = history.GetType().GetProperty("ItemPath", BindingFlags.Instance | BindingFlags.Public);
+			property.SetValue(history, sourceControlItem.SourceServerPath, null);
 
-			propInfo2 = (History.GetType()).GetProperty("ItemVersion", BindingFlags.Instance | BindingFlags.Public);
-			propInfo2.SetValue(History, VersionSpec.Latest, null);
+			property = history.GetType().GetProperty("ItemVersion", BindingFlags.Instance | BindingFlags.Public);
+			property.SetValue(history, VersionSpec.Latest, null);
 
-			propInfo2 = (History.GetType()).GetProperty("ItemType", BindingFlags.Instance | BindingFlags.Public);
+			property = history.GetType().GetProperty("ItemType", BindingFlags.Instance | BindingFlags.Public);
 			// Folders and files are queried differently, so the type has to match the item.
-			propInfo2.SetValue(History, (sourceControlItem.IsFolder ? ItemType.Folder : ItemType.File), null);
+			property.SetValue(history, sourceControlItem.IsFolder ? ItemType.Folder : ItemType.File, null);
 
-			propInfo2 = (History.GetType()).GetProperty("ItemDeletionId", BindingFlags.Instance | BindingFlags.Public);
-			propInfo2.SetValue(History, sourceControlItem.DeletionId, null);
+			property = history.GetType().GetProperty("ItemDeletionId", BindingFlags.Instance | BindingFlags.Public);
+			property.SetValue(history, sourceControlItem.DeletionId, null);
 
 			_historyExt.ActiveWindow.Refresh();
 		}

@@ -56,14 +56,11 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
             _versionControlExt =
                 _dte2.GetObject("Microsoft.VisualStudio.TeamFoundation.VersionControl.VersionControlExt") as VersionControlExt;
 
-            var invalidWatcherString = "No team server ext";
             if (_teamServerExt == null)
-                Trace.TraceError(invalidWatcherString);
-
-            invalidWatcherString = "No version control ext";
+                Trace.TraceError("No team server ext");
 
             if (_versionControlExt == null)
-                Trace.TraceError(invalidWatcherString);
+                Trace.TraceError("No version control ext");
 
             // Both extensions are dereferenced even after a null was traced, so a missing
             // extension throws here.
@@ -124,8 +121,7 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
             // controller are cleared before Disconnected fires, so handlers see no connection.
             if (_teamServerExt.ActiveProjectContext.DomainName == null)
             {
-                const string traceMessage = "TFS Server disconnected";
-                Trace.TraceInformation(traceMessage);
+                Trace.TraceInformation("TFS Server disconnected");
                 _versionControlServer = null;
                 _teamServerWrapper = null;
                 _teamController = null;
@@ -150,8 +146,7 @@ namespace Branorio.TeamFoundation.Sidekicks.VisualStudio
                 // existing controller.
                 if (_teamServerWrapper == null || _teamServerWrapper.Server.Uri != _teamServerExt.ActiveProjectContext.DomainUri)
                 {
-                    const string traceMessage = "TFS Server connected; initializing";
-                    Trace.TraceInformation(traceMessage);
+                    Trace.TraceInformation("TFS Server connected; initializing");
                     _teamServerWrapper = new ServerWrapper(_teamServerExt.ActiveProjectContext.DomainUri.ToString());
                     _versionControlServer = _teamServerWrapper.Server.GetService(typeof(VersionControlServer)) as VersionControlServer;
                     _teamController = new TfsController(_teamServerWrapper);
