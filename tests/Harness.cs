@@ -23,7 +23,7 @@ namespace Sidekicks.Tests
         public string ProductId;
 
         /// <summary>
-        /// 001 shows the history of a pending add, and clears History when it is off screen.
+        /// The 2005 build shows the history of a pending add, and clears History when it is off screen.
         /// </summary>
         public bool IsVisualStudio2005;
     }
@@ -41,9 +41,9 @@ namespace Sidekicks.Tests
 
         public static readonly Dictionary<string, Build> Builds = new Dictionary<string, Build>
         {
-            { "003", new Build { Id = "003", Part = "003_BranorioTeamFoundationSidekicksV", Hive = "12.0", ConfigurationName = "Vs2013", ProductId = "3.0" } },
-            { "004", new Build { Id = "004", Part = "004_BranorioTeamFoundationSidekicksV", Hive = "12.0", ConfigurationName = "Vs2013", ProductId = "3.0" } },
-            { "001", new Build { Id = "001", Part = "001_BranorioTeamFoundationSidekicksV", Hive = "8.0", ConfigurationName = "VisualStudio2005", ProductId = "2.2", IsVisualStudio2005 = true } }
+            { "VisualStudio2013", new Build { Id = "VisualStudio2013", Part = "Branorio.TeamFoundation.Sidekicks.VisualStudio2013", Hive = "12.0", ConfigurationName = "Vs2013", ProductId = "3.0" } },
+            { "VisualStudio2013.LaterBuild", new Build { Id = "VisualStudio2013.LaterBuild", Part = "Branorio.TeamFoundation.Sidekicks.VisualStudio2013.LaterBuild", Hive = "12.0", ConfigurationName = "Vs2013", ProductId = "3.0" } },
+            { "VisualStudio2005", new Build { Id = "VisualStudio2005", Part = "Branorio.TeamFoundation.Sidekicks.VisualStudio2005", Hive = "8.0", ConfigurationName = "VisualStudio2005", ProductId = "2.2", IsVisualStudio2005 = true } }
         };
 
         public static IEnumerable<object[]> BuildIds

@@ -380,13 +380,13 @@ namespace Sidekicks.Tests
             Assert.Contains("History of $/Proj/src [shown]", history);
             Assert.Contains("  2 | ", history);
 
-            // Two selected items leave History as it was; so does a pending add, but in 001.
+            // Two selected items leave History as it was; so does a pending add, but in the 2005 build.
             session.Run("explore $/Proj/src/a.cs $/Proj/src/b.cs");
             Assert.Contains("History of $/Proj/src [", session.Run("history"));
             session.Run("explore $/Proj/src/new.cs");
             Assert.Contains(Session.Build.IsVisualStudio2005 ? "History of $/Proj/src/new.cs [" : "History of $/Proj/src [", session.Run("history"));
 
-            // Off screen, History is not updated; 001 clears it.
+            // Off screen, History is not updated; the 2005 build clears it.
             session.Run("history hide");
             session.Run("explore $/Proj/src/b.cs");
             history = session.Run("history");

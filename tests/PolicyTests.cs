@@ -61,7 +61,7 @@ namespace Sidekicks.Tests
 
         private static string AddPolicy(string button, bool? documentationRules = null)
         {
-            return Edit("policy add " + Harness.Bin("002_BranorioTeamFoundationStyleCop", "Branorio.TeamFoundation.StyleCop.dll"), button, documentationRules);
+            return Edit("policy add " + Harness.Bin("Branorio.TeamFoundation.StyleCop", "Branorio.TeamFoundation.StyleCop.dll"), button, documentationRules);
         }
 
         [Fact]

@@ -31,7 +31,7 @@ namespace Sidekicks.Tests
                     "<values><value name=\"InstallDir\" type=\"string\">" + installDir + "/</value></values>");
             }
 
-            var start = new ProcessStartInfo("mono", Harness.Bin("005_RegisterPackage", "RegisterPackage.exe"))
+            var start = new ProcessStartInfo("mono", Harness.Bin("RegisterPackage", "RegisterPackage.exe"))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
