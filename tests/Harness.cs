@@ -16,7 +16,6 @@ namespace Sidekicks.Tests
     [Serializable]
     public class Build
     {
-        public string Id;
         public string Part;
         public string Hive;
         public string ConfigurationName;
@@ -41,9 +40,9 @@ namespace Sidekicks.Tests
 
         public static readonly Dictionary<string, Build> Builds = new Dictionary<string, Build>
         {
-            { "VisualStudio2013", new Build { Id = "VisualStudio2013", Part = "Branorio.TeamFoundation.Sidekicks.VisualStudio2013", Hive = "12.0", ConfigurationName = "Vs2013", ProductId = "3.0" } },
-            { "VisualStudio2013.LaterBuild", new Build { Id = "VisualStudio2013.LaterBuild", Part = "Branorio.TeamFoundation.Sidekicks.VisualStudio2013.LaterBuild", Hive = "12.0", ConfigurationName = "Vs2013", ProductId = "3.0" } },
-            { "VisualStudio2005", new Build { Id = "VisualStudio2005", Part = "Branorio.TeamFoundation.Sidekicks.VisualStudio2005", Hive = "8.0", ConfigurationName = "VisualStudio2005", ProductId = "2.2", IsVisualStudio2005 = true } }
+            { "VisualStudio2013", new Build { Part = "Branorio.TeamFoundation.Sidekicks.VisualStudio2013", Hive = "12.0", ConfigurationName = "Vs2013", ProductId = "3.0" } },
+            { "VisualStudio2013.LaterBuild", new Build { Part = "Branorio.TeamFoundation.Sidekicks.VisualStudio2013.LaterBuild", Hive = "12.0", ConfigurationName = "Vs2013", ProductId = "3.0" } },
+            { "VisualStudio2005", new Build { Part = "Branorio.TeamFoundation.Sidekicks.VisualStudio2005", Hive = "8.0", ConfigurationName = "VisualStudio2005", ProductId = "2.2", IsVisualStudio2005 = true } }
         };
 
         public static IEnumerable<object[]> BuildIds
